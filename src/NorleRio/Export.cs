@@ -1,0 +1,90 @@
+using System;
+using System.Linq;
+using System.IO;
+
+namespace NorleRio
+{
+    public static class Export
+    {
+        /// <summary>
+        /// This method takes the data table and converts it to CSV
+        /// 
+        /// We assume the data is valid.
+        /// 
+        /// We also want to put it in a file and return the file name.
+        /// 
+        /// The name is taken from a fresh temporary file name, with a .csv extension.
+        /// </summary>
+        /// <param name="data"></param>
+        /// <param name="aPath"></param>
+        /// <returns></returns>
+        public static string ExportCSV(System.Data.DataTable data,
+                string aPath)
+        {
+            // Path.GetTempFileName creates an empty file in the temp folder, and this method never
+            // deletes it. Only its random name is reused.
+            string tmpFile = Path.GetTempFileName();
+
+            if (!aPath.EndsWith("\\"))
+            {
+                aPath += "\\";
+            }
+
+            // Only the bare name with a .csv extension is returned, so callers must join it with
+            // aPath themselves.
+            string tmpFile2 = Path.GetFileNameWithoutExtension(tmpFile) + ".csv";
+
+            try
+            {
+                // aPath already ends in a backslash, so this path has a doubled separator, for
+                // example "C:\out\\tmpA1B2.csv"; Windows treats it as a single one.
+                if (myFile.Exists(aPath + "\\" + tmpFile2))
+                {
+                    myFile.Delete(aPath + "\\" + tmpFile2);
+                }
+
+                using (FileStream aStream =
+                        new FileStream(aPath + "\\" + tmpFile2, FileMode.OpenOrCreate))
+                {
+                    using (StreamWriter sw = new StreamWriter(aStream))
+                    {
+                        string data1 = string.Empty;
+
+                        // Column names and values are written as they stand, with no quoting, so a
+                        // comma or line break inside a value shifts or splits the row.
+                        for (int i = 0; i < data.Columns.Count; i++)
+                        {
+                            if (i > 0)
+                            {
+                                data1 += ",";
+                            }
+
+                            data1 += data.Columns[i].ColumnName;
+                        }
+
+                        sw.WriteLine(data1);
+
+                        foreach (System.Data.DataRow dr in data.Rows)
+                        {
+                            data1 = string.Empty;
+                            for (int i = 0; i < data.Columns.Count; i++)
+                            {
+                                if (i > 0)
+                                {
+                                    data1 += ",";
+                                }
+                                // A DBNull value becomes an empty field.
+                                data1 = data1 + dr[i];
+                            }
+                            sw.WriteLine(data1);
+                        }
+                    }
+                }
+            }
+            catch
+            {
+            }
+            return tmpFile2;
+        }
+    }
+}
