@@ -11,6 +11,12 @@ namespace NorleRio
 
     class SpreaderData
     {
+        /// <summary>
+        /// spreader_type of each brand. 2, 4, 7 and 11 are written as literals by CS440Logic,
+        /// DorveTixLogic, ForceLogic and CirusLogic; the Epoke packet writes none, so it is Stanley.
+        /// </summary>
+        public enum Treatment { Stanley = 0, CS230 = 1, Boss = 3, Schmidt = 5, TSoft = 6, ACE = 8, StreetTeam = 9, Parker = 10, OBRAZO = 12, StreetTrax = 13 }
+
         public DateTime rdate { get; set; }
         public int hand_code { get; set; }
         public string unit_num { get; set; }

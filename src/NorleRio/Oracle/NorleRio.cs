@@ -1,4 +1,4 @@
-namespace NorleRio.Oracle
+namespace NorleRio
 {
     using System;
     using System.Data;
