@@ -2708,7 +2708,7 @@ class Process
 				SaveEpokeData(b, p, len - 2);
 				break;
 			case (Char)'F':
-				SaveFalkData(b, p, len - 2);
+				SaveFalkData(b, p, len + p - 2);
 				break;
 			case (Char)'X':
 				SaveCompuData(b, p);
