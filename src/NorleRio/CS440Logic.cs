@@ -194,8 +194,8 @@ namespace NorleRio
             }
             else
             {
-                // The amount_liq added here is followed by a second amount_liq of 0 below, so a
-                // duplicate column name is produced on this path.
+                // The amount_liq added here is followed by a second amount_liq of 0 below; the
+                // helper keeps a column's first value, so this one is stored.
                 if (csd.extData && csd.trptotalliq > 0)
                     dstmt.Add("amount_liq", csd.trptotalliq);
 

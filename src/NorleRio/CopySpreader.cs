@@ -369,8 +369,8 @@ namespace NorleRio
 			if(stmt.dfetch("last_dist")>0)
 				drate = stmt.dfetch("last_amount")/(stmt.dfetch("last_dist")/1000);
 			sql.Add( "dose_dry",  drate);
-			// A second "dose_dry" is added after the computed rate. Which of the two values ends
-			// up in the row depends on how SqlHelper handles a repeated column name.
+			// A second "dose_dry" is added after the computed rate. SqlHelper keeps a column's
+			// first value, so the computed rate is the one in the row.
 			sql.Add( "dose_dry", stmt.dfetch( "sel_rate" ) );
 			sql.Add( "dose_prewet", 0 );
 			sql.Add( "dose_liq", 0 );

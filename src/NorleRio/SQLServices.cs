@@ -17,7 +17,6 @@ namespace NorleRio
         public string ConnectionData = string.Empty;
         public MessLog Mess;
         public int defTimeOut = 120;
-        public string LastError = string.Empty;
 
         string ConfigStr = string.Empty;
 
@@ -35,7 +34,7 @@ namespace NorleRio
             connDb = cDb;
         }
 
-        public SqlConnection dbConnection { get { return connDb; } }
+        internal SqlConnection dbConnection { get { return connDb; } }
 
         public bool dbConnect()
         {
@@ -52,7 +51,6 @@ namespace NorleRio
             }
             catch (Exception ex)
             {
-                LastError = ex.Message;
                 if (Mess != null) Mess.Flush("dbConnect: " + ex.Message);
             }
             return connDb != null && connDb.State == ConnectionState.Open;
@@ -122,8 +120,7 @@ namespace NorleRio
         private Hashtable SQLParams = new Hashtable();
         public delegate void TimeOverEventHandler(object sender, double totSecs, string func, string cmd);
         public static event TimeOverEventHandler TimeOverEvent;
-        public string LastError = string.Empty;
-        public int RowsAffected = 0;
+        private int RowsAffected = 0;
 
         public SqlStmt(SqlConn conn)
         {
@@ -134,7 +131,6 @@ namespace NorleRio
         {
             rdrClose();
             RowsAffected = 0;
-            LastError = string.Empty;
             try
             {
                 TimeSpan ts = new TimeSpan(DateTime.Now.Ticks);
@@ -183,7 +179,6 @@ namespace NorleRio
                     fParent.Mess.Flush("SQL Error - " + selectStr);
                     fParent.Mess.Flush("            " + ex.Message);
                 }
-                LastError = ex.Message;
                 rdrClose();
                 return false;
             }
@@ -219,7 +214,7 @@ namespace NorleRio
             helper.Add(field, "@" + field, false);
         }
 
-        public object ofetch(string field)
+        internal object ofetch(string field)
         {
             int column = frdrFields.IndexOf(field.ToLower());
             if (column < 0 || rowNdx < 0 || rowNdx >= rows.Count)

@@ -65,7 +65,7 @@ namespace Mono.Messaging.RabbitMQ
         }
 
         public QueueReference QRef { get; set; }
-        public bool Transactional { get { return true; } }
+        public bool Transactional { get { throw No(); } }
         public void Close() { }
 
         public void Send(IMessage message)

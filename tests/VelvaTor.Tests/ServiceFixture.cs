@@ -48,6 +48,8 @@ namespace VelvaTor.Tests
         {
             Stop(service);
             sqlServer.Kill();
+            foreach (string dir in new[] { Folder, Folder + "-down" })
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
 
         static int FreePort()
