@@ -279,7 +279,7 @@ static class SqlServer
                     }
                 }
             }
-            catch (SqliteException ex)
+            catch (Exception ex)
             {
                 bool unique = ex.Message.Contains("UNIQUE") || ex.Message.Contains("unique");
                 byte[] text = Encoding.Unicode.GetBytes(ex.Message);
