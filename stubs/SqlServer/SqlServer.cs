@@ -350,54 +350,50 @@ static class SqlServer
 
     static void WriteValue(BinaryWriter w, byte type, object v)
     {
-        bool isNull = v == null || v is DBNull;
-        if (!isNull && type != 0xA5)
+        byte[] b = null;
+        if (v != null && !(v is DBNull))
         {
-            try
-            {
-                switch (type)
-                {
-                    case 0x26: v = Convert.ToInt32(v is string ? double.Parse((string)v, CultureInfo.InvariantCulture) : v); break;
-                    case 0x7F: v = Convert.ToInt64(v is string ? double.Parse((string)v, CultureInfo.InvariantCulture) : v); break;
-                    case 0x68: v = Convert.ToBoolean(v is string ? long.Parse((string)v) : v); break;
-                    case 0x6D: v = Convert.ToDouble(v, CultureInfo.InvariantCulture); break;
-                    case 0x6F: v = v is DateTime ? v : DateTime.Parse(v.ToString(), CultureInfo.InvariantCulture); break;
-                    default: v = v is double ? ((double)v).ToString("R", CultureInfo.InvariantCulture) : Convert.ToString(v, CultureInfo.InvariantCulture); break;
-                }
-            }
-            catch
-            {
-                isNull = true;
-            }
+            try { b = Encode(type, v); }
+            catch { }
         }
+        if (type == 0xA5 || type == 0xE7)
+        {
+            if (b == null) { w.Write((ushort)0xFFFF); return; }
+            int len = Math.Min(b.Length, 8000);
+            w.Write((ushort)len);
+            w.Write(b, 0, len);
+        }
+        else
+        {
+            w.Write((byte)(b == null ? 0 : b.Length));
+            if (b != null) w.Write(b);
+        }
+    }
+
+    /// <summary>A value's bytes in the column's TDS type; SQLite may hold it as text.</summary>
+    static byte[] Encode(byte type, object v)
+    {
+        CultureInfo inv = CultureInfo.InvariantCulture;
         switch (type)
         {
-            case 0x26:
-                if (isNull) { w.Write((byte)0); break; }
-                w.Write((byte)4); w.Write((int)v); break;
-            case 0x7F:
-                if (isNull) { w.Write((byte)0); break; }
-                w.Write((byte)8); w.Write((long)v); break;
-            case 0x68:
-                if (isNull) { w.Write((byte)0); break; }
-                w.Write((byte)1); w.Write((bool)v ? (byte)1 : (byte)0); break;
-            case 0x6D:
-                if (isNull) { w.Write((byte)0); break; }
-                w.Write((byte)8); w.Write((double)v); break;
+            case 0x26: return BitConverter.GetBytes(Convert.ToInt32(Number(v)));
+            case 0x7F: return BitConverter.GetBytes(Convert.ToInt64(Number(v)));
+            case 0x68: return new[] { Convert.ToBoolean(Number(v)) ? (byte)1 : (byte)0 };
+            case 0x6D: return BitConverter.GetBytes(Convert.ToDouble(v, inv));
             case 0x6F:
-                if (isNull) { w.Write((byte)0); break; }
-                DateTime d = (DateTime)v;
-                w.Write((byte)8);
+                DateTime d = v is DateTime ? (DateTime)v : DateTime.Parse(v.ToString(), inv);
+                MemoryStream m = new MemoryStream();
+                BinaryWriter w = new BinaryWriter(m);
                 w.Write((int)(d.Date - new DateTime(1900, 1, 1)).TotalDays);
                 w.Write((uint)Math.Round(d.TimeOfDay.TotalMilliseconds * 0.3));
-                break;
-            default:
-                byte[] b = isNull ? null : type == 0xA5 ? (v as byte[] ?? Encoding.UTF8.GetBytes(v.ToString())) : Encoding.Unicode.GetBytes((string)v);
-                if (b == null) { w.Write((ushort)0xFFFF); break; }
-                int len = Math.Min(b.Length, 8000);
-                w.Write((ushort)len);
-                w.Write(b, 0, len);
-                break;
+                return m.ToArray();
+            case 0xA5: return v as byte[] ?? Encoding.UTF8.GetBytes(v.ToString());
+            default: return Encoding.Unicode.GetBytes(v is double ? ((double)v).ToString("R", inv) : Convert.ToString(v, inv));
         }
+    }
+
+    static object Number(object v)
+    {
+        return v is string ? double.Parse((string)v, CultureInfo.InvariantCulture) : v;
     }
 }
