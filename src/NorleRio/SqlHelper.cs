@@ -14,23 +14,18 @@ namespace NorleRio
         public enum dbType { SqlServer }
 
         private const string DATEFORMAT = "yyyy-MM-dd HH:mm:ss.fff";
-        private dbType fType;
         private List<string> fields = new List<string>();
         private List<object> values = new List<object>();
         private List<bool> quoted = new List<bool>();
 
+        /// <summary>SQL Server is the only database it builds for.</summary>
         public SqlHelper(dbType type)
         {
-            fType = type;
         }
 
         public void Add(string field, object value)
         {
-            if (FindIndex(field) >= 0)
-                return;
-            fields.Add(field);
-            values.Add(value);
-            quoted.Add(true);
+            Put(field, value, true);
         }
 
         /// <summary>
@@ -38,10 +33,15 @@ namespace NorleRio
         /// </summary>
         public void Add(string field, string text, bool quote)
         {
+            Put(field, text, quote);
+        }
+
+        private void Put(string field, object value, bool quote)
+        {
             if (FindIndex(field) >= 0)
                 return;
             fields.Add(field);
-            values.Add(text);
+            values.Add(value);
             quoted.Add(quote);
         }
 

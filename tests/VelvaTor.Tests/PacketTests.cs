@@ -12,7 +12,7 @@ namespace VelvaTor.Tests
         readonly ServiceFixture fx;
         public PacketTests(ServiceFixture fixture) { fx = fixture; }
 
-        static DateTime D(int h, int m, int s) { return new DateTime(2026, 1, 15, h, m, s); }
+        internal static DateTime D(int h, int m, int s) { return new DateTime(2026, 1, 15, h, m, s); }
         static double N(object v) { return Convert.ToDouble(v); }
 
         Dictionary<string, object> Activity(int hc)
