@@ -126,7 +126,7 @@ namespace NorleRio
             gran_tot = sql.dfetch("gran_tot");
             liquid_tot = sql.dfetch("liquid_tot");
             prewet_tot = sql.dfetch("prewet_tot");
-            spinner_set = sql.dfetch("spinner_set");
+            spinner_set = sql.dfetch("spin_set");
             err_stat = sql.ifetch("err_stat");
             gran_name = sql.fetch("gran_name");
             prewet_name = sql.fetch("prewet_name");

@@ -134,32 +134,36 @@ namespace NorleRio
             try
             {
                 TimeSpan ts = new TimeSpan(DateTime.Now.Ticks);
-                if (!fParent.dbConnect())
-                    throw (new Exception("Not Connected to DataSource!"));
-                using (SqlCommand cmd = fParent.dbConnection.CreateCommand())
+                // The statements of one SqlConn take turns: workers share the alternate and oracle connections.
+                lock (fParent)
                 {
-                    cmd.CommandText = selectStr;
-                    cmd.CommandTimeout = fParent.defTimeOut;
-                    foreach (DictionaryEntry de in SQLParams)
-                        cmd.Parameters.AddWithValue((string)de.Key, de.Value);
-                    SQLParams.Clear();
-                    if (select)
+                    if (!fParent.dbConnect())
+                        throw (new Exception("Not Connected to DataSource!"));
+                    using (SqlCommand cmd = fParent.dbConnection.CreateCommand())
                     {
-                        using (SqlDataReader rdr = cmd.ExecuteReader())
+                        cmd.CommandText = selectStr;
+                        cmd.CommandTimeout = fParent.defTimeOut;
+                        foreach (DictionaryEntry de in SQLParams)
+                            cmd.Parameters.AddWithValue((string)de.Key, de.Value);
+                        SQLParams.Clear();
+                        if (select)
                         {
-                            for (int i = 0; i < rdr.FieldCount; i++)
-                                frdrFields.Add(rdr.GetName(i).ToLower());
-                            while (rdr.Read())
+                            using (SqlDataReader rdr = cmd.ExecuteReader())
                             {
-                                object[] row = new object[rdr.FieldCount];
-                                rdr.GetValues(row);
-                                rows.Add(row);
+                                for (int i = 0; i < rdr.FieldCount; i++)
+                                    frdrFields.Add(rdr.GetName(i).ToLower());
+                                while (rdr.Read())
+                                {
+                                    object[] row = new object[rdr.FieldCount];
+                                    rdr.GetValues(row);
+                                    rows.Add(row);
+                                }
                             }
                         }
-                    }
-                    else
-                    {
-                        RowsAffected = cmd.ExecuteNonQuery();
+                        else
+                        {
+                            RowsAffected = cmd.ExecuteNonQuery();
+                        }
                     }
                 }
                 try

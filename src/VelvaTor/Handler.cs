@@ -79,6 +79,7 @@ namespace VelvaTor
                 Dictionary<String, String> dct;
                 dct = Conn.TableLayout("spreader_activity");
                 SpreaderDirectionOn = dct.ContainsKey("degrees");
+                CopySpreader.SpreaderDirectionOn = SpreaderDirectionOn;
             }
             catch (Exception ex)
             {

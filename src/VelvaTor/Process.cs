@@ -1988,7 +1988,7 @@ class Process
 		lat = GetInt32(b.Data, ref p) / 10000000.0;
 		lon = GetInt32(b.Data, ref p) / 10000000.0;
 		degrees = GetShort(b.Data, ref p);
-		sspeed = GetShort(b.Data, ref p) * 36.0 / 1000.0 + 0.5;
+		sspeed = (int)(GetShort(b.Data, ref p) * 36.0 / 1000.0 + 0.5);
 		if (lat == 0.0) {
 			lat = hStmt.dfetch("last_lat");
 			lon = hStmt.dfetch("last_long");

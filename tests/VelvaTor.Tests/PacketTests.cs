@@ -220,6 +220,7 @@ namespace VelvaTor.Tests
             var a = Activity(112);
             Assert.Equal(7, a["spreader_type"]);
             Assert.Equal(250.0, N(a["dose_dry"]));
+            Assert.Equal(3.0, N(a["width_dry"]));
             Assert.True((bool)a["start_prewet"]);
             Assert.Equal(1, a["material_dry"]);
             Assert.True((bool)a["left_spinner"]);
@@ -264,11 +265,15 @@ namespace VelvaTor.Tests
             Assert.Equal(7.0, N(a["width_dry"]));
         }
 
+        internal static byte[] Parker()
+        {
+            return new Pkt().Spreader(D(12, 0, 0)).U16(250).Bytes(0x10, 35, 38, 3).U16(8000).U16(1000).U16(500).U16(20);
+        }
+
         [Fact]
         public void M_ParkerSpreader()
         {
-            fx.Run(115, 1, 'M', new Pkt().Spreader(D(12, 0, 0)).U16(250).Bytes(0x10, 35, 38, 3)
-                .U16(8000).U16(1000).U16(500).U16(20));
+            fx.Run(115, 1, 'M', Parker());
             var p = fx.Row("SELECT * FROM parkerdata WHERE hand_code = 115");
             Assert.Equal(200.0, N(p["dry_rate"]));
             Assert.True((bool)p["controller"]);
@@ -403,7 +408,7 @@ namespace VelvaTor.Tests
             var r = fx.Row("SELECT * FROM rfiddata WHERE hand_code = 124");
             Assert.Equal(2, r["tag_cnt"]);
             Assert.Equal(222, r["tag_id2"]);
-            Assert.Equal(36.5, N(r["speed"]));
+            Assert.Equal(36.0, N(r["speed"]));
             fx.Run(124, 1, 'R', Rfid(333));
             r = fx.Row("SELECT * FROM rfiddata WHERE hand_code = 124");
             Assert.Equal(1, r["tag_cnt"]);

@@ -34,10 +34,13 @@ namespace VelvaTor.Tests
             Environment.SetEnvironmentVariable("FILEQUEUE_DIR", Path.Combine(Folder, "queues"));
             CopyService(Folder, Port);
             string data = Path.Combine(Folder, "data");
+            // TNODIR's database has a spreader_activity without the heading column (degrees).
+            string noDir = Path.Combine(Folder, "seed-nodir.sql");
+            File.WriteAllText(noDir, "ALTER TABLE spreader_activity DROP COLUMN degrees;");
             sqlServer = Mono(Build, "SqlServer.exe", string.Format(
-                "{0} {1} main={2}/db/main.sql main={3} tcust={2}/db/customer.sql tcust={4} talt={2}/db/customer.sql talt={5} tora={2}/db/customer.sql",
-                Port, data, root, Seed("seed-main.sql"), Seed("seed-cust.sql"), Seed("seed-alt.sql")));
-            for (int i = 0; i < 100 && !File.Exists(Path.Combine(data, "tora.db")); i++) Thread.Sleep(100);
+                "{0} {1} main={2}/db/main.sql main={3} tcust={2}/db/customer.sql tcust={4} talt={2}/db/customer.sql talt={5} tora={2}/db/customer.sql tnodir={2}/db/customer.sql tnodir={6}",
+                Port, data, root, Seed("seed-main.sql"), Seed("seed-cust.sql"), Seed("seed-alt.sql"), noDir));
+            for (int i = 0; i < 100 && !File.Exists(Path.Combine(data, "tnodir.db")); i++) Thread.Sleep(100);
             Thread.Sleep(500);
             Started = DateTime.Now;
             service = StartService(Folder, Code);
@@ -46,8 +49,8 @@ namespace VelvaTor.Tests
 
         public void Dispose()
         {
-            Stop(service);
-            sqlServer.Kill();
+            try { Stop(service); }
+            finally { sqlServer.Kill(); }
             foreach (string dir in new[] { Folder, Folder + "-down" })
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
@@ -96,7 +99,9 @@ namespace VelvaTor.Tests
         public static void Stop(Process p)
         {
             Process.Start("kill", "-TERM " + p.Id).WaitForExit();
-            Assert.True(p.WaitForExit(30000), "the service did not stop");
+            bool stopped = p.WaitForExit(30000);
+            if (!stopped) p.Kill();
+            Assert.True(stopped, "the service did not stop");
         }
 
         public static string LogFile(string folder, string code, string ext = "log")

@@ -48,6 +48,17 @@ namespace VelvaTor.Tests
         }
 
         [Fact]
+        public void S1d_ALoneSpreaderReadingLeavesOutTheHeadingThatTheTableLacks()
+        {
+            Process p = fx.StartService(fx.Folder, "TNODIR");
+            ServiceFixture.WaitLog(fx.Folder, "TNODIR", "Started MQueue Listen Thread for TNODIR", 1);
+            ServiceFixture.Send("TNODIR", 115, 1, 'M', PacketTests.Parker());
+            ServiceFixture.WaitLog(fx.Folder, "TNODIR", "HC 115 Cmd M", 1);
+            ServiceFixture.Stop(p);
+            Assert.Single(fx.Rows("SELECT * FROM spreader_activity WHERE hand_code = 115", "tnodir"));
+        }
+
+        [Fact]
         public void S2_StopLetsThePacketInFlightFinish()
         {
             Process p = fx.StartService(fx.Folder, "TSTOP");
@@ -79,7 +90,7 @@ namespace VelvaTor.Tests
         }
 
         [Fact]
-        public void S5_BusyDeviceAndUnreadableBody()
+        public void S5_BusyDeviceUnreadableBodyAndTrucksAtOnce()
         {
             ServiceFixture.Send(ServiceFixture.Code, 103, 3, 'G', Gps(new DateTime(2026, 1, 15, 9, 0, 0), 45.1));
             ServiceFixture.Send(ServiceFixture.Code, 103, 3, 'G', Gps(new DateTime(2026, 1, 15, 9, 0, 10), 45.2));
@@ -93,6 +104,16 @@ namespace VelvaTor.Tests
                 q.Send("not a packet");
             }
             ServiceFixture.WaitLog(fx.Folder, ServiceFixture.Code, "WARNING! Message destroyed", before + 1);
+
+            // four trucks at once: the workers share the alternate and oracle connections
+            DateTime t = new DateTime(2026, 1, 15, 10, 0, 0);
+            for (int hc = 141; hc <= 144; hc++)
+                ServiceFixture.Send(ServiceFixture.Code, hc, 3, 'G', new Pkt().Bytes(3).Date(t).Pos(45.1, -73.5).I16(1000).I16(90)
+                    .Time(t.AddSeconds(10)).Pos(45.2, -73.5).I16(1000).I16(90).Time(t.AddSeconds(20)).Pos(45.3, -73.5).I16(1000).I16(90));
+            for (int hc = 141; hc <= 144; hc++)
+                ServiceFixture.WaitLog(fx.Folder, ServiceFixture.Code, "HC " + hc + " Cmd G", 1);
+            foreach (string db in new[] { "tcust", "talt", "tora" })
+                Assert.Equal(12, fx.Rows("SELECT * FROM messagein WHERE hand_code BETWEEN 141 AND 144", db).Count);
         }
     }
 }

@@ -45,4 +45,5 @@ INSERT INTO vehicles (hand_code, unit_num, type, fleet, dj_tow_dup, tow_hand_cod
 INSERT INTO handheld (hand_code, dup_flag) VALUES (101, 1);
 INSERT INTO handheld (hand_code, dup_flag) VALUES (123, 0);
 INSERT INTO handheld (hand_code, dup_flag) VALUES (131, 1);
+INSERT INTO handheld (hand_code, dup_flag) VALUES (141, 1), (142, 1), (143, 1), (144, 1);
 INSERT INTO employee (employee_num, name, ibutton_code) VALUES ('E-7', 'Test Driver', '0A1B2C3D4E5F');
