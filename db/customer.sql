@@ -73,7 +73,7 @@ CREATE TABLE spreader_activity (
     trip_distance_diff float, spread_distance_diff float, spread_distance_diff_liq float, spread_distance_diff_mat1 float, spread_distance_diff_mat2 float,
     amount_dry_diff float, amount_dry_diff_mat1 float, amount_dry_diff_mat2 float, amount_liq_diff float, amount_prewet_diff float,
     amount_blast_dry_diff float, amount_blast_liq_diff float,
-    idate datetime, unit_num varchar(20), hand_code int NOT NULL,
+    idate datetime DEFAULT (getdate()), unit_num varchar(20), hand_code int NOT NULL,
     CONSTRAINT uq_spreader_activity UNIQUE (hand_code, rdate)
 );
 

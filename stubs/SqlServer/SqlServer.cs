@@ -86,6 +86,11 @@ static class SqlServer
         sql = Regex.Replace(sql, @"IDENT_CURRENT\('(\w+)'\)", "(SELECT seq FROM sqlite_sequence WHERE name = '$1' COLLATE NOCASE)", ic);
         sql = Regex.Replace(sql, @"\bint\s+IDENTITY\s*\(\s*1\s*,\s*1\s*\)\s+PRIMARY\s+KEY", "INTEGER PRIMARY KEY AUTOINCREMENT", ic);
         sql = Regex.Replace(sql, @"varbinary\s*\(\s*max\s*\)", "blob", ic);
+        // SQL Server's datetime starts at 1753-01-01: an earlier value fails the statement.
+        if (Regex.IsMatch(sql, @"\bCREATE\s+TABLE\b", ic))
+            sql = Regex.Replace(sql, @"\b(\w+)\s+datetime\b", "$1 datetime CHECK (julianday($1) >= julianday('1753-01-01'))", ic);
+        // SQLite ends the SQL text at a NUL, so a NUL inside a string literal is joined in as char(0).
+        sql = sql.Replace("\0", "' || char(0) || '");
         Match top = Regex.Match(sql, @"^\s*SELECT\s+TOP\s+(\d+)\s+", ic);
         if (top.Success)
             sql = "SELECT " + sql.Substring(top.Length) + " LIMIT " + top.Groups[1].Value;

@@ -221,6 +221,7 @@ namespace VelvaTor.Tests
             Assert.Equal(7, a["spreader_type"]);
             Assert.Equal(250.0, N(a["dose_dry"]));
             Assert.Equal(3.0, N(a["width_dry"]));
+            Assert.NotNull(a["idate"]);
             Assert.True((bool)a["start_prewet"]);
             Assert.Equal(1, a["material_dry"]);
             Assert.True((bool)a["left_spinner"]);
@@ -396,7 +397,7 @@ namespace VelvaTor.Tests
 
         static byte[] Rfid(params int[] tags)
         {
-            Pkt p = new Pkt().Date(D(14, 0, 0)).Pos(45.0, -73.0).I16(45).I16(1000).Ascii("READER-124     ").Bytes((byte)tags.Length);
+            Pkt p = new Pkt().Date(D(14, 0, 0)).Pos(45.0, -73.0).I16(45).I16(1000).Ascii("READER-124").Zeros(5).Bytes((byte)tags.Length);
             foreach (int t in tags) p.I32(t);
             return p;
         }
@@ -409,6 +410,7 @@ namespace VelvaTor.Tests
             Assert.Equal(2, r["tag_cnt"]);
             Assert.Equal(222, r["tag_id2"]);
             Assert.Equal(36.0, N(r["speed"]));
+            Assert.Equal("READER-124\0\0\0\0\0", r["unit_name"]);
             fx.Run(124, 1, 'R', Rfid(333));
             r = fx.Row("SELECT * FROM rfiddata WHERE hand_code = 124");
             Assert.Equal(1, r["tag_cnt"]);
