@@ -117,10 +117,12 @@ namespace VelvaTor
                     catch (Exception ex)
                     {
                         MessageTx.Abort();
-                        // A receive timeout is the normal empty-queue case and is not logged.
+                        // A receive timeout is the normal empty-queue case and is not logged: MSMQ
+                        // tells it by its error code, Mono's System.Messaging only by its text.
                         // Other errors pause for 10 seconds so a broken queue does not spin the
                         // loop.
-                        if (!ex.Message.StartsWith("Timeout"))
+                        MessageQueueException mqe = ex as MessageQueueException;
+                        if (!(mqe != null && mqe.MessageQueueErrorCode == MessageQueueErrorCode.IOTimeout) && !ex.Message.StartsWith("Timeout"))
                         {
                             Global.AddException(ex, null, "MyMessageQ.Receive()");
                             Thread.Sleep(1000 * 10); //wait for 10 seconds on error
@@ -215,8 +217,8 @@ namespace VelvaTor
                             MessageTx.Abort();
                             Global.messLog.Flush("Warning! No empty threads available");
                         }
-                        MyMessageQ.Close();
                     }
+                    MyMessageQ.Close();
                 }
 
                 // Shutdown blocks until doneAllEvent signals that the last worker has finished.

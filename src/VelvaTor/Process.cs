@@ -44,7 +44,8 @@ class Process
 		dist = Math.Sin(deg2rad(lat1)) * Math.Sin(deg2rad(lat2)) +
 		       Math.Cos(deg2rad(lat1)) * Math.Cos(deg2rad(lat2)) *
 		       Math.Cos(deg2rad(theta));
-		dist = Math.Acos(dist);
+		// Rounding can take the same position a hair above 1, where Acos gives NaN.
+		dist = Math.Acos(Math.Min(dist, 1.0));
 		dist = rad2deg(dist);
 		dist = dist * 60.0 * 1.1515;
 		if (uofm == 'K')
@@ -2528,7 +2529,7 @@ class Process
 		if(b.Vers > (byte)7) {
 			UInt16 statBits = GetUInt16(b.Data, ref p);
 			helper.Add("status_bits", statBits);
-			Double idleSecs = GetUInt16(b.Data, ref p) / 10;
+			Double idleSecs = GetUInt16(b.Data, ref p) / 10.0;
 			helper.Add("idle_secs", idleSecs);
 		}
 		if (totalDistance != 0xffffffff) {

@@ -38,7 +38,7 @@ namespace VelvaTor
             Global.statLog = new MyStatLog(String.Format("{0}\\log\\Pick{1}.csv",MessLog.ApplicationPath(),mCust));
 
             SqlStmt.TimeOverEvent += new SqlStmt.TimeOverEventHandler(this.TimeOverEvent);
-            SqlStmt.TimeOverEvent += new SqlStmt.TimeOverEventHandler(this.OracleTimeOverEvent);
+            NorleRio.Oracle.SqlStmt.TimeOverEvent += new NorleRio.Oracle.SqlStmt.TimeOverEventHandler(this.OracleTimeOverEvent);
         }
 
         /// <summary>

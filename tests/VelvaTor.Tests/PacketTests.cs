@@ -67,6 +67,11 @@ namespace VelvaTor.Tests
             Assert.Equal(2, fx.Rows("SELECT * FROM spreader_gps WHERE hand_code = 101 and spreader_flag = 0").Count);
             Assert.Equal("ALT101", fx.Rows("SELECT * FROM messagein WHERE hand_code = 101", "talt")[0]["unit_num"]);
             Assert.Equal(2, fx.Rows("SELECT * FROM messagein WHERE hand_code = 101", "tora").Count);
+
+            // a truck standing still: the same position twice is 0 m on
+            fx.Run(136, 3, 'G', new Pkt().Bytes(2).Date(t).Pos(45.47, -73.5).I16(0).I16(90)
+                .Time(t.AddSeconds(30)).Pos(45.47, -73.5).I16(0).I16(90));
+            Assert.Equal(new object[] { 0, 0 }, fx.Rows("SELECT gps_odom FROM messagein WHERE hand_code = 136 ORDER BY rdate").Select(r => r["gps_odom"]).ToArray());
         }
 
         [Fact]
@@ -431,6 +436,13 @@ namespace VelvaTor.Tests
             Assert.Equal(5000.0, N(e["odom"]));
             Assert.Equal(5000.0, N(fx.Row("SELECT * FROM vehicles WHERE hand_code = 125")["ecm_odom"]));
             Assert.NotNull(fx.Row("SELECT * FROM handheld WHERE hand_code = 125")["last_ecm_odom"]);
+
+            // version 8 adds status bits and the idle time in tenths of a second
+            fx.Run(125, 8, 'B', new Pkt().Date(D(14, 5, 0)).Pos(45.0, -73.0).Bytes(10, 50, 0x00)
+                .U16(3200).U16(2800).U16(4000).Bytes(50, 40, 60).Bytes(190, 180, 200).Bytes(80, 70, 90)
+                .U16(272).U16(100).U16(65535).Zeros(6).Zeros(8).U32(2000).U32(10000)
+                .Bytes(255, 0, 0).U16(0).Bytes(0).U32(uint.MaxValue).U32(uint.MaxValue).U32(uint.MaxValue).U16(0).U16(125));
+            Assert.Equal(12.5, N(fx.Row("SELECT * FROM enginein WHERE hand_code = 125 and rdate = '2026-01-15 14:05:00'")["idle_secs"]));
         }
 
         static byte[] Dtc(DateTime d, params uint[] spns)
