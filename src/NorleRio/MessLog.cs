@@ -279,6 +279,12 @@ namespace NorleRio
             if (this.OnePerDay)
             {
                 this.OpenFile = this.GetDtFileName();
+                // GetDtFileName has set today's number, so the first flush sees no day change: a
+                // file of this number left from an earlier week or month is deleted here.
+                if (this.OverWrite && myFile.Exists(this.OpenFile) && File.GetLastWriteTime(this.OpenFile).Date != DateTime.Today)
+                {
+                    myFile.Delete(this.OpenFile);
+                }
             }
             else
             {

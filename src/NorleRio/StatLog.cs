@@ -23,6 +23,12 @@ namespace NorleRio
             // Creates the log's directory but does not create the file, which is first made by
             // Save together with its header.
             fOpenFile = GetDtFileName();
+            // GetDtFileName has set today's number, so the first Save sees no day change: a file
+            // of this number left from an earlier week is deleted here.
+            if (myFile.Exists(fOpenFile) && File.GetLastWriteTime(fOpenFile).Date != DateTime.Today)
+            {
+                myFile.Delete(fOpenFile);
+            }
             try
             {
                 if (!myDirectory.Exists(Path.GetDirectoryName(fOpenFile)))

@@ -42,6 +42,13 @@ namespace VelvaTor.Tests
                 Port, data, root, Seed("seed-main.sql"), Seed("seed-cust.sql"), Seed("seed-alt.sql"), noDir));
             for (int i = 0; i < 100 && !File.Exists(Path.Combine(data, "tnodir.db")); i++) Thread.Sleep(100);
             Thread.Sleep(500);
+            // last week's log and statistics of this weekday, which the service must start afresh
+            Directory.CreateDirectory(Path.Combine(Folder, "log"));
+            foreach (string ext in new[] { "log", "csv" })
+            {
+                File.WriteAllText(LogFile(Folder, Code, ext), "stale line\n");
+                File.SetLastWriteTime(LogFile(Folder, Code, ext), DateTime.Now.AddDays(-7));
+            }
             Started = DateTime.Now;
             service = StartService(Folder, Code);
             WaitLog(Folder, Code, "Started MQueue Listen Thread for " + Code, 1);

@@ -27,6 +27,7 @@ namespace VelvaTor.Tests
             Assert.Contains("Oracle connection configured", log);
             Assert.Contains("Alternate cust TALT connection configured", log);
             Assert.Contains("Started MQueue Listen Thread for TCUST", log);
+            Assert.DoesNotContain("stale line", log);
         }
 
         [Fact]
