@@ -838,7 +838,10 @@ namespace NorleRio
 				}
 				// The GPS diffs must be computed before the activity insert. UpdateSpreaderGPSData
 				// also adds the *_diff columns to sqld, so they are stored in spreader_activity.
-				UpdateSpreaderGPSData( stmt, sqld, handcode );
+				// A reread row got its diffs when it was written; the empty sqld has no counters
+				// to diff, so the vehicle's baseline is left as it is.
+				if ( stmtHelper.Sql != null )
+					UpdateSpreaderGPSData( stmt, sqld, handcode );
 
 				whereClause = String.Format( "WHERE hand_code = {0} and rdate = {{ts '{1}'}}",handcode,d.ToString("yyyy-MM-dd HH:mm:ss"));
 				string blc = sqld.BuildInsert("INSERT INTO spreader_activity");

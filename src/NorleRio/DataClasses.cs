@@ -560,6 +560,7 @@ namespace NorleRio
                     {
                         // Good, check for errors
                         HasErrors(dorvetixData[0]);
+                        more = stmt.dbSkip();
                         while (more)
                         {
                             // Now the secondary value

@@ -102,7 +102,8 @@ namespace NorleRio
                 // A flagged previous reading is held back until the next reading arrives. Its
                 // totals are repaired from both neighbours and it is then written late, but not
                 // across a material change on either side.
-                if (forceData[0].errors != 0 && !forceData[0].matChange && !forceData[1].matChange)
+                if (forceData[0].errors != 0 && !forceData[0].matChange && !forceData[1].matChange
+                    && fd.gran_name == forceData[0].gran_name && fd.prewet_name == forceData[0].prewet_name)
                 {
                     if (IsErrorBitSet(DIST_ERR))
                     {
@@ -314,7 +315,8 @@ namespace NorleRio
             CirusData fd = new CirusData(stmt);
 
             // Cirus has no skip condition: every reading goes through repair and history.
-            if (cirusData[0].errors != 0 && !cirusData[0].matChange && !cirusData[1].matChange)
+            if (cirusData[0].errors != 0 && !cirusData[0].matChange && !cirusData[1].matChange
+                && fd.gran_type == cirusData[0].gran_type && fd.prewet_type == cirusData[0].prewet_type && fd.wet_type == cirusData[0].wet_type)
             {
                 if (IsErrorBitSet(DIST_ERR))
                 {

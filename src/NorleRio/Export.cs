@@ -13,7 +13,9 @@ namespace NorleRio
         /// 
         /// We also want to put it in a file and return the file name.
         /// 
-        /// The name is taken from a fresh temporary file name, with a .csv extension.
+        /// The name is taken from a fresh random file name, with a .csv extension. A field that
+        /// holds a comma, quote or line break is quoted, its quotes doubled. When the file cannot
+        /// be written the name returned is empty.
         /// </summary>
         /// <param name="data"></param>
         /// <param name="aPath"></param>
@@ -21,9 +23,8 @@ namespace NorleRio
         public static string ExportCSV(System.Data.DataTable data,
                 string aPath)
         {
-            // Path.GetTempFileName creates an empty file in the temp folder, and this method never
-            // deletes it. Only its random name is reused.
-            string tmpFile = Path.GetTempFileName();
+            // Only the random name is used; no file is made for it.
+            string tmpFile = Path.GetRandomFileName();
 
             if (!aPath.EndsWith("\\"))
             {
@@ -50,8 +51,6 @@ namespace NorleRio
                     {
                         string data1 = string.Empty;
 
-                        // Column names and values are written as they stand, with no quoting, so a
-                        // comma or line break inside a value shifts or splits the row.
                         for (int i = 0; i < data.Columns.Count; i++)
                         {
                             if (i > 0)
@@ -59,7 +58,7 @@ namespace NorleRio
                                 data1 += ",";
                             }
 
-                            data1 += data.Columns[i].ColumnName;
+                            data1 += Field(data.Columns[i].ColumnName);
                         }
 
                         sw.WriteLine(data1);
@@ -74,7 +73,7 @@ namespace NorleRio
                                     data1 += ",";
                                 }
                                 // A DBNull value becomes an empty field.
-                                data1 = data1 + dr[i];
+                                data1 = data1 + Field(dr[i]);
                             }
                             sw.WriteLine(data1);
                         }
@@ -83,8 +82,15 @@ namespace NorleRio
             }
             catch
             {
+                tmpFile2 = string.Empty;
             }
             return tmpFile2;
+        }
+
+        private static string Field(object value)
+        {
+            string s = value.ToString();
+            return s.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) < 0 ? s : "\"" + s.Replace("\"", "\"\"") + "\"";
         }
     }
 }

@@ -55,7 +55,7 @@ namespace NorleRio
         public DualList<Tkey, V1, V2> DeserializeObject(string xmlString)
         {
             DualList<Tkey, V1, V2> list = new DualList<Tkey, V1, V2>();
-            // Invalid XML makes this null and the foreach then throws.
+            // Invalid XML throws the serializer's error.
             List<TripleValues<Tkey, V1, V2>> list2 = (List<TripleValues<Tkey, V1, V2>>)this.DeserializeObject(xmlString, typeof(List<TripleValues<Tkey, V1, V2>>));
             foreach (TripleValues<Tkey, V1, V2> values in list2)
             {
@@ -79,7 +79,7 @@ namespace NorleRio
             }
             catch
             {
-                obj2 = null;
+                throw;
             }
             finally
             {
@@ -100,11 +100,12 @@ namespace NorleRio
                 // and xsd declarations.
                 namespaces.Add("", "");
                 serializer.Serialize((System.IO.TextWriter)writer, obj, namespaces);
-                // Any serializer error returns an empty string.
+                // Any serializer error is thrown, so no empty text stands in for the data.
                 str = writer.ToString();
             }
             catch
             {
+                throw;
             }
             finally
             {
@@ -341,12 +342,12 @@ namespace NorleRio
                 {
                     File.Delete(tFilename);
                 }
-                // A failed move still returns the target name, so the caller cannot tell it
-                // failed.
+                // A failed move returns an empty name.
                 File.Move(fFilename, tFilename);
             }
             catch
             {
+                tFilename = string.Empty;
             }
             return tFilename;
         }

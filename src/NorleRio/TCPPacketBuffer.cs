@@ -50,6 +50,7 @@ namespace NorleRio
         public SocketAsyncEventArgs ReceiveEventArgs = new SocketAsyncEventArgs();
         [XmlIgnore]
         public SocketAsyncEventArgs SendEventArgs = new SocketAsyncEventArgs();
+        private EventHandler<SocketAsyncEventArgs> sendCompleted;
 
 
         /// <summary>
@@ -66,6 +67,7 @@ namespace NorleRio
             Buffer = new byte[BUFFER_SIZE];
             ReceiveEventArgs.Completed += asyncHandler;
             SendEventArgs.Completed += asyncHandler;
+            sendCompleted = asyncHandler;
         }
 
         /// <summary>
@@ -88,9 +90,10 @@ namespace NorleRio
                 Array.Copy(data, 0, SendBuf, 4, len);
             }
             SendEventArgs.SetBuffer(SendBuf, 0, len + 4);
-            // The send completes asynchronously, so SendBuf must not be rewritten until the
-            // Completed handler has run.
-            Client.SendAsync(SendEventArgs);
+            // SendBuf must not be rewritten until the Completed handler has run. A send that
+            // completes at once raises no Completed event, so the handler is called here.
+            if (!Client.SendAsync(SendEventArgs) && sendCompleted != null)
+                sendCompleted(Client, SendEventArgs);
 
             return (len+4);
         }

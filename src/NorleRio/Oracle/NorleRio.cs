@@ -210,13 +210,13 @@ namespace NorleRio
                         }
                         // " tt" is removed first so no trailing space is left behind; plain "tt"
                         // is the fallback when no space precedes it.
-                        str = str.Replace(str2, string.Empty).Replace("h:", "H:");
+                        str = str.Replace(str2, string.Empty).Replace("hh:", "HH:").Replace("h:", "H:");
                     }
                 }
                 else if (flag)
                 {
                     str = str + " tt";
-                    str = str.Replace("H:", "h:");
+                    str = str.Replace("HH:", "hh:").Replace("H:", "h:");
                 }
                 int num = CountChars(":", str);
                 int num2 = CountChars(":", s);

@@ -65,12 +65,16 @@ namespace NorleRio.Oracle
 				try 
 				{
 					trans.Commit();
-                    trans.Dispose();
 				}
                 catch (Exception Er)
                 {
+                    LastError = Er.Message;
                     if (Mess != null) Mess.Flush("EndTransaction: " + Er.Message);
 				}
+                finally
+                {
+                    trans.Dispose();
+                }
 
 				trans = null;
 			}
@@ -363,8 +367,9 @@ namespace NorleRio.Oracle
                 }
                 dt = null;
             }
-            catch
+            catch (Exception ex)
             {
+                LastError = ex.Message;
             }
 
             return retVal.ToArray();
@@ -377,9 +382,9 @@ namespace NorleRio.Oracle
             DataTable dt = dbConnection.GetSchema("Tables", restrictions);
             if (dt.Rows.Count > 0)
             {
-                if (!Convert.IsDBNull(dt.Rows[0][1]))
+                if (!Convert.IsDBNull(dt.Rows[0][0]))
                 {
-                    retVal = myConvert.ToString(dt.Rows[0][1]);
+                    retVal = myConvert.ToString(dt.Rows[0][0]);
                 }
             }
             return retVal;
@@ -609,7 +614,10 @@ namespace NorleRio.Oracle
         public DataTable DoSQLdt(string selectStr)
         {
             DataTable dt = new DataTable();
-            dt.Load(DoSQLnr(selectStr));
+            // A statement that returns no rows, or fails (see LastError), leaves the table empty.
+            OracleDataReader reader = DoSQLnr(selectStr);
+            if (reader != null)
+                dt.Load(reader);
 
             return dt;
         }
@@ -933,6 +941,7 @@ namespace NorleRio.Oracle
                 catch
                 {
                 }
+                cmd.Dispose();
                 cmd = null;
             }
         }
@@ -950,6 +959,7 @@ namespace NorleRio.Oracle
                     catch
                     {
                     }
+                    cmd.Dispose();
                     cmd = null;
                 }
                 if (!rdr.IsClosed)
@@ -1057,7 +1067,9 @@ namespace NorleRio.Oracle
 
             if (Remove) fParent.RemoveStmt(this);
 
-            if (createdSqlConn)
+            // SqlConn.Close closes its statements with Remove false; closing it again from here
+            // would call back and forth without end.
+            if (createdSqlConn && Remove)
             {
                 fParent.Close();
             }
