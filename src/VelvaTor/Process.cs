@@ -2828,7 +2828,7 @@ class Process
 				SaveEpokeData(b, 5, b.DataLength - 5);
 				break;
 			case 'F':
-				SaveFalkData(b, 5, b.DataLength - 5);
+				SaveFalkData(b, 5, b.DataLength);
 				break;
 			case 'X':
 				SaveCompuData(b, 5);
@@ -2840,7 +2840,7 @@ class Process
 				SaveACEData(b, 5);
 				break;
 			case 'f':
-				SaveForceData(b, 5, b.DataLength - 5);
+				SaveForceData(b, 5, b.DataLength);
 				break;
 			case 'c':
 				SaveCirusData(b, 5);

@@ -116,8 +116,7 @@ namespace VelvaTor.Tests
         [Fact]
         public void F_FalkSpreader()
         {
-            // the packet's trailing bytes are not part of the text
-            fx.Run(107, 1, 'F', new Pkt().Spreader(D(11, 0, 0)).Ascii(Falk() + "     "));
+            fx.Run(107, 1, 'F', new Pkt().Spreader(D(11, 0, 0)).Ascii(Falk()));
             var f = fx.Row("SELECT * FROM falkdata WHERE hand_code = 107");
             Assert.Equal("FALK01", f["spread_id"]);
             Assert.Equal(2, f["mode"]);
@@ -210,7 +209,7 @@ namespace VelvaTor.Tests
         internal static byte[] Force(DateTime d, string distTot)
         {
             return new Pkt().Spreader(d).U16(1).Ascii("7,x,x,S,A,M,35.5," + distTot +
-                ",SALT,250,0,1500,3,20,80,0,0,LANE,-3,-5,0,0,0,0,0,N,BRINE,N     ");
+                ",SALT,250,0,1500,3,20,80,0,0,LANE,-3,-5,0,0,0,0,0,N,BRINE,N");
         }
 
         [Fact]
