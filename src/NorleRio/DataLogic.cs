@@ -316,7 +316,8 @@ namespace NorleRio
 
             // Cirus has no skip condition: every reading goes through repair and history.
             if (cirusData[0].errors != 0 && !cirusData[0].matChange && !cirusData[1].matChange
-                && fd.gran_type == cirusData[0].gran_type && fd.prewet_type == cirusData[0].prewet_type && fd.wet_type == cirusData[0].wet_type)
+                && fd.gran_type == cirusData[0].gran_type && fd.prewet_type == cirusData[0].prewet_type
+                && fd.wet_type == cirusData[0].wet_type)
             {
                 if (IsErrorBitSet(DIST_ERR))
                 {
