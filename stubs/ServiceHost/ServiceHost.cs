@@ -38,7 +38,9 @@ public static class ServiceHost
         foreach (ServiceBase service in services)
             typeof(ServiceBase).GetMethod("OnStart", flags).Invoke(service, new object[] { new string[0] });
         Console.WriteLine("Service started; Ctrl-C or SIGTERM stops it.");
-        UnixSignal.WaitAny(signals);
+        // A signal that came while OnStart ran is counted (IsSet) but may not wake WaitAny.
+        while (!Array.Exists(signals, s => s.IsSet))
+            UnixSignal.WaitAny(signals, 1000);
         foreach (ServiceBase service in services)
             typeof(ServiceBase).GetMethod("OnStop", flags).Invoke(service, null);
         Console.WriteLine("Service stopped.");
