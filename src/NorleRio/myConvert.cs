@@ -1,7 +1,9 @@
 namespace NorleRio
 {
     using System;
+    using System.Collections.Generic;
     using System.Data;
+    using System.Globalization;
 
     /// <summary>
     /// Wraps one DataRow so typed reads never throw for a missing column or a null row; each failed
@@ -14,7 +16,7 @@ namespace NorleRio
         /// Lower-cased column names, filled on first use only; a row swapped in later through the
         /// DataRow setter keeps the earlier table's list.
         /// </summary>
-        private System.Collections.Generic.List<string> fdrFields = new System.Collections.Generic.List<string>();
+        private List<string> fdrFields = new List<string>();
 
         public myDataRow()
         {
@@ -39,26 +41,26 @@ namespace NorleRio
 
         public bool ColumnExists(string field)
         {
-            bool flag = false;
+            bool exists = false;
             // A row detached from any table has no columns to test, so this reports false rather
             // than throwing.
             if ((this.dr != null) && (this.dr.Table != null))
             {
-                flag = this.dr.Table.Columns.Contains(field);
+                exists = this.dr.Table.Columns.Contains(field);
             }
-            return flag;
+            return exists;
         }
 
         public bool ColumnExists(int col)
         {
-            bool flag = false;
+            bool exists = false;
             // Negative indexes are refused here because the Columns collection would throw on
             // them.
             if (((col >= 0) && (this.dr != null)) && (this.dr.Table != null))
             {
-                flag = this.dr.Table.Columns.Count > col;
+                exists = this.dr.Table.Columns.Count > col;
             }
-            return flag;
+            return exists;
         }
 
         public object ofetch(string field)
@@ -83,12 +85,12 @@ namespace NorleRio
         {
             // TrimEnd with an empty array strips trailing white space, which fixed-width CHAR
             // columns pad with.
-            return myConvert.ToString(this.ofetch(dc)).TrimEnd(new char[0]);
+            return myConvert.ToString(this.ofetch(dc)).TrimEnd();
         }
 
         public string fetch(string dn)
         {
-            return myConvert.ToString(this.ofetch(dn)).TrimEnd(new char[0]);
+            return myConvert.ToString(this.ofetch(dn)).TrimEnd();
         }
 
         public string sfetch(string dn)
@@ -103,7 +105,7 @@ namespace NorleRio
 
         public double dfetch(string dn)
         {
-            return (double)myConvert.ToDouble(this.ofetch(dn));
+            return myConvert.ToDouble(this.ofetch(dn));
         }
 
         /// <summary>
@@ -113,21 +115,21 @@ namespace NorleRio
         public bool dfetch(string dn, out double d)
         {
             d = 0.0;
-            bool flag = false;
+            bool fetched = false;
             try
             {
                 object o = this.ofetch(dn);
                 if ((o != null) && (o is double))
                 {
                     d = (double)o;
-                    flag = true;
+                    fetched = true;
                 }
             }
             catch
             {
-                flag = false;
+                fetched = false;
             }
-            return flag;
+            return fetched;
         }
 
         public int ifetch(int dc)
@@ -147,21 +149,21 @@ namespace NorleRio
         public bool ifetch(string dn, out int i)
         {
             i = 0;
-            bool flag = false;
+            bool fetched = false;
             try
             {
                 object o = this.ofetch(dn);
                 if (o != null)
                 {
                     i = Convert.ToInt32(o);
-                    flag = true;
+                    fetched = true;
                 }
             }
             catch
             {
-                flag = false;
+                fetched = false;
             }
-            return flag;
+            return fetched;
         }
 
         /// <summary>
@@ -193,58 +195,58 @@ namespace NorleRio
         /// </summary>
         private string FormatCheck(string s, string pfmt)
         {
-            string str = pfmt;
+            string fmt = pfmt;
             try
             {
                 // A value holding "AM" or "PM" needs "tt" and the 12-hour "h" in the pattern,
                 // otherwise it needs neither.
-                bool flag = s.Contains("AM") || s.Contains("PM");
-                if (str.Contains("tt"))
+                bool hasAmPm = s.Contains("AM") || s.Contains("PM");
+                if (fmt.Contains("tt"))
                 {
-                    if (!flag)
+                    if (!hasAmPm)
                     {
-                        string str2 = " tt";
-                        if (!str.Contains(str2))
+                        string amPm = " tt";
+                        if (!fmt.Contains(amPm))
                         {
-                            str2 = "tt";
+                            amPm = "tt";
                         }
                         // " tt" is removed first so no trailing space is left behind; plain "tt"
                         // is the fallback when no space precedes it.
-                        str = str.Replace(str2, string.Empty).Replace("hh:", "HH:").Replace("h:", "H:");
+                        fmt = fmt.Replace(amPm, string.Empty).Replace("hh:", "HH:").Replace("h:", "H:");
                     }
                 }
-                else if (flag)
+                else if (hasAmPm)
                 {
-                    str = str + " tt";
-                    str = str.Replace("HH:", "hh:").Replace("H:", "h:");
+                    fmt = fmt + " tt";
+                    fmt = fmt.Replace("HH:", "hh:").Replace("H:", "h:");
                 }
-                int num = CountChars(":", str);
-                int num2 = CountChars(":", s);
+                int fmtColons = CountChars(":", fmt);
+                int textColons = CountChars(":", s);
                 // Example: pattern "dd/MM/yy HH:mm:ss" against text "01/02/03 10:20" has 2 colons
                 // versus 1, so ":ss" is dropped.
-                if (num != num2)
+                if (fmtColons != textColons)
                 {
-                    int num3 = str.LastIndexOf(":");
-                    int num4 = str.LastIndexOf(" ");
+                    int lastColon = fmt.LastIndexOf(":");
+                    int secondsAt = fmt.LastIndexOf(" ");
                     // When the last colon is after the last space, seconds go at the very end;
                     // otherwise they go before the trailing " tt".
-                    if (num3 > num4)
+                    if (lastColon > secondsAt)
                     {
-                        num4 = str.Length;
+                        secondsAt = fmt.Length;
                     }
-                    if (num > num2)
+                    if (fmtColons > textColons)
                     {
-                        string str3 = ":ss";
-                        if (!str.Contains(str3))
+                        string seconds = ":ss";
+                        if (!fmt.Contains(seconds))
                         {
-                            str3 = ":s";
+                            seconds = ":s";
                         }
-                        str = str.Replace(str3, string.Empty);
+                        fmt = fmt.Replace(seconds, string.Empty);
                     }
                     else
                     {
                         // Inserting ":s" (not ":ss") lets single-digit seconds parse as well.
-                        str = str.Substring(0, num4) + ":s" + str.Substring(num4);
+                        fmt = fmt.Substring(0, secondsAt) + ":s" + fmt.Substring(secondsAt);
                     }
                 }
             }
@@ -252,7 +254,7 @@ namespace NorleRio
             {
             }
             // Any failure above returns the pattern as far as it had been adjusted.
-            return str;
+            return fmt;
         }
 
         public DateTime dtfetch(string dn)
@@ -263,7 +265,7 @@ namespace NorleRio
         public bool dtfetch(string dn, string fmt, out DateTime dt)
         {
             dt = DateTime.MinValue;
-            bool flag = false;
+            bool fetched = false;
             try
             {
                 // The column is read as text so the pattern can be matched to it; a DateTime
@@ -272,16 +274,16 @@ namespace NorleRio
                 fmt = this.FormatCheck(s, fmt);
                 // The trim removes a trailing space left after the pattern edits, which ParseExact
                 // would otherwise require in the value.
-                dt = myConvert.StrToDate(s, fmt.TrimEnd(new char[0]));
+                dt = myConvert.StrToDate(s, fmt.TrimEnd());
                 // True is reported even when parsing failed, because StrToDate returns MinValue
                 // instead of throwing; callers must compare dt with MinValue.
-                flag = true;
+                fetched = true;
             }
             catch
             {
-                flag = false;
+                fetched = false;
             }
-            return flag;
+            return fetched;
         }
 
         private void drGetFieldList()
@@ -361,14 +363,14 @@ namespace NorleRio
                 }
                 if ((o is string) || (o is char))
                 {
-                    bool flag;
+                    bool value;
                     // A char is parsed as a one-character string, so no single char ever yields
                     // true.
-                    if (!bool.TryParse((o is char) ? ((char)o).ToString() : ((string)o), out flag))
+                    if (!bool.TryParse((o is char) ? ((char)o).ToString() : ((string)o), out value))
                     {
-                        flag = def;
+                        value = def;
                     }
-                    return flag;
+                    return value;
                 }
                 // DateTime is excluded because Convert.ToBoolean throws on it; returning def
                 // directly skips the exception.
@@ -399,20 +401,20 @@ namespace NorleRio
                 }
                 if ((o is string) || (o is char))
                 {
-                    double num;
+                    double value;
                     // Parsing uses the current culture, so a decimal comma or point depends on the
                     // host's regional settings.
-                    if (!double.TryParse((o is char) ? ((char)o).ToString() : ((string)o), out num))
+                    if (!double.TryParse((o is char) ? ((char)o).ToString() : ((string)o), out value))
                     {
-                        num = def;
+                        value = def;
                     }
-                    return num;
+                    return value;
                 }
                 if (o is DateTime)
                 {
                     // Ticks are 100 ns, so dividing by 10,000 gives milliseconds since 0001-01-01;
                     // ToDateTime turns a double back using the same unit.
-                    return (double)(((DateTime)o).Ticks / 0x2710L);
+                    return ((DateTime)o).Ticks / TimeSpan.TicksPerMillisecond;
                 }
                 return Convert.ToDouble(o);
             }
@@ -447,12 +449,12 @@ namespace NorleRio
                 }
                 if ((o is string) || (o is char))
                 {
-                    int num;
-                    if (!int.TryParse((o is char) ? ((char)o).ToString() : ((string)o), out num))
+                    int value;
+                    if (!int.TryParse((o is char) ? ((char)o).ToString() : ((string)o), out value))
                     {
-                        num = def;
+                        value = def;
                     }
-                    return num;
+                    return value;
                 }
                 if (o is bool)
                 {
@@ -462,19 +464,19 @@ namespace NorleRio
                 {
                     // Ticks divided by 600,000,000 gives whole minutes since 0001-01-01, matching
                     // ToDateTime's int branch; today's count still fits in an int.
-                    return (int)(((DateTime)o).Ticks / 0x23c34600L);
+                    return (int)(((DateTime)o).Ticks / TimeSpan.TicksPerMinute);
                 }
                 // Out-of-range doubles are clamped here because Convert.ToInt32 would throw and
                 // fall back to def instead; in-range values are rounded to even by Convert.
                 if (o is double)
                 {
-                    if (((double)o) >= 2147483647.0)
+                    if ((double)o >= int.MaxValue)
                     {
-                        return 0x7fffffff;
+                        return int.MaxValue;
                     }
-                    if (((double)o) <= -2147483648.0)
+                    if ((double)o <= int.MinValue)
                     {
-                        return -2147483648;
+                        return int.MinValue;
                     }
                 }
                 return Convert.ToInt32(o);
@@ -487,7 +489,7 @@ namespace NorleRio
 
         public static long ToInt64(object o)
         {
-            return ToInt64(o, (long)0L);
+            return ToInt64(o, 0L);
         }
 
         public static long ToInt64(object o, long def)
@@ -500,32 +502,32 @@ namespace NorleRio
                 }
                 if ((o is string) || (o is char))
                 {
-                    long num;
-                    if (!long.TryParse((o is char) ? ((char)o).ToString() : ((string)o), out num))
+                    long value;
+                    if (!long.TryParse((o is char) ? ((char)o).ToString() : ((string)o), out value))
                     {
-                        num = def;
+                        value = def;
                     }
-                    return num;
+                    return value;
                 }
                 if (o is bool)
                 {
-                    return (long)((bool)o ? 1 : 0);
+                    return (bool)o ? 1 : 0;
                 }
                 if (o is DateTime)
                 {
-                    return (((DateTime)o).Ticks / 0x23c34600L);
+                    return ((DateTime)o).Ticks / TimeSpan.TicksPerMinute;
                 }
                 if (o is double)
                 {
                     // This boundary is 2^63 as a double, so anything from the long maximum upward
                     // clamps.
-                    if (((double)o) >= 9.2233720368547758E+18)
+                    if ((double)o >= long.MaxValue)
                     {
-                        return 0x7fffffffffffffffL;
+                        return long.MaxValue;
                     }
-                    if (((double)o) <= -9.2233720368547758E+18)
+                    if ((double)o <= long.MinValue)
                     {
-                        return (long)-9223372036854775808L;
+                        return long.MinValue;
                     }
                 }
                 return Convert.ToInt64(o);
@@ -567,7 +569,7 @@ namespace NorleRio
                             time = def;
                         }
                     }
-                    else if (!DateTime.TryParseExact((string)o, fmt, null, System.Globalization.DateTimeStyles.NoCurrentDateDefault | (System.Globalization.DateTimeStyles.AllowLeadingWhite | (System.Globalization.DateTimeStyles.AllowTrailingWhite | System.Globalization.DateTimeStyles.AllowInnerWhite)), out time))
+                    else if (!DateTime.TryParseExact((string)o, fmt, null, DateTimeStyles.NoCurrentDateDefault | DateTimeStyles.AllowWhiteSpaces, out time))
                     {
                         time = def;
                     }
@@ -575,15 +577,13 @@ namespace NorleRio
                 }
                 if (o is double)
                 {
-                    DateTime minValue = DateTime.MinValue;
-                    return minValue.AddMilliseconds((double)((double)o));
+                    return DateTime.MinValue.AddMilliseconds((double)o);
                 }
                 if (o is int)
                 {
-                    DateTime time3 = DateTime.MinValue;
                     // The int is taken as minutes since MinValue, the inverse of ToInt32's
                     // DateTime branch.
-                    return time3.AddMinutes((double)((int)o));
+                    return DateTime.MinValue.AddMinutes((int)o);
                 }
                 if (o is DateTime)
                 {
@@ -614,16 +614,16 @@ namespace NorleRio
                     fmt = fmt + "ss";
                 }
             }
-            int num2 = fmt.Length;
-            if (time.Length > num2)
+            int width = fmt.Length;
+            if (time.Length > width)
             {
                 // Too long keeps the rightmost digits: "120905" with "HHmm" gives "0905".
-                time = time.Substring(time.Length - num2);
+                time = time.Substring(time.Length - width);
             }
             else
             {
                 // Too short is left-padded with zeros: "905" becomes "0905".
-                time = (new string('0', num2) + time).Substring(time.Length);
+                time = (new string('0', width) + time).Substring(time.Length);
             }
             return (date.Date + ToDateTime(time, DateTime.MinValue, fmt).TimeOfDay);
         }
@@ -681,52 +681,52 @@ namespace NorleRio
         /// </summary>
         public static string[][] DataTableToStringArray(DataTable dt)
         {
-            System.Collections.Generic.List<string[]> list = new System.Collections.Generic.List<string[]>();
+            List<string[]> rows = new List<string[]>();
             if (dt != null)
             {
-                System.Collections.Generic.List<string> list2 = new System.Collections.Generic.List<string>();
+                List<string> columns = new List<string>();
                 foreach (DataColumn column in dt.Columns)
                 {
-                    list2.Add(column.ColumnName);
+                    columns.Add(column.ColumnName);
                 }
-                list.Add(list2.ToArray());
-                System.Collections.Generic.List<string> list3 = new System.Collections.Generic.List<string>();
+                rows.Add(columns.ToArray());
+                List<string> cells = new List<string>();
                 foreach (DataRow row in dt.Rows)
                 {
-                    list3.Clear();
-                    foreach (string str2 in list2)
+                    cells.Clear();
+                    foreach (string columnName in columns)
                     {
                         try
                         {
                             // A DataRow cell is never null (empties are DBNull, whose ToString is
                             // empty), so the ToString branch is the one taken.
-                            if (row[str2] != null)
+                            if (row[columnName] != null)
                             {
                                 try
                                 {
-                                    list3.Add(row[str2].ToString());
+                                    cells.Add(row[columnName].ToString());
                                     continue;
                                 }
                                 catch (Exception exception)
                                 {
                                     // The error message takes the cell's place so each row keeps
                                     // one entry per column.
-                                    list3.Add(exception.Message);
+                                    cells.Add(exception.Message);
                                     continue;
                                 }
                             }
-                            list3.Add(string.Empty);
+                            cells.Add(string.Empty);
                         }
                         catch
                         {
                         }
                     }
-                    // list3 is reused, so ToArray is needed to copy each row before the next
+                    // cells is reused, so ToArray is needed to copy each row before the next
                     // Clear.
-                    list.Add(list3.ToArray());
+                    rows.Add(cells.ToArray());
                 }
             }
-            return list.ToArray();
+            return rows.ToArray();
         }
     }
 }
