@@ -70,17 +70,14 @@ namespace NorleRio
 
         public int AddToLast(string mess)
         {
-            int num = base.Count;
+            int retVal = base.Count;
             if (base.Count > 0)
             {
                 try
                 {
-                    ArrayList list = this;
-                    int index = base.Count - 1;
-                    int num2 = index;
                     // Appends to the last buffered line with no new timestamp; when nothing is
                     // buffered the text is added without a timestamp.
-                    this[index] = list[num2] + mess;
+                    this[base.Count - 1] = this[base.Count - 1] + mess;
                 }
                 catch
                 {
@@ -88,17 +85,17 @@ namespace NorleRio
             }
             else
             {
-                num = base.Add(mess);
+                retVal = base.Add(mess);
             }
-            return num;
+            return retVal;
         }
 
         public override int Add(object mess)
         {
-            int num = 0;
+            int index = 0;
             try
             {
-                num = base.Add(DateTime.Now.ToString("HH:mm:ss.fff dd/MM/yy") + " - " + mess);
+                index = base.Add(DateTime.Now.ToString(DATEFORMAT) + " - " + mess);
             }
             catch
             {
@@ -108,9 +105,9 @@ namespace NorleRio
             if ((this.maxItems > 0) && (base.Count >= this.maxItems))
             {
                 this.iFlush("");
-                num = 0;
+                index = 0;
             }
-            return num;
+            return index;
         }
 
         public string GetDtFileName()
@@ -151,7 +148,7 @@ namespace NorleRio
                 {
                     try
                     {
-                        base.Add(DateTime.Now.ToString("HH:mm:ss.fff dd/MM/yy") + " - " + msg);
+                        base.Add(DateTime.Now.ToString(DATEFORMAT) + " - " + msg);
                     }
                     catch
                     {
