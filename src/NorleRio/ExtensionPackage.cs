@@ -29,9 +29,9 @@ namespace NorleRio
         public override string ToString()
         {
             string str = string.Empty;
-            foreach (Tkey local in base.Keys)
+            foreach (Tkey key in base.Keys)
             {
-                str = str + local.ToString() + "|" + base[local].Value1.ToString() + "|" + base[local].Value2.ToString() + "^";
+                str = str + key.ToString() + "|" + base[key].Value1.ToString() + "|" + base[key].Value2.ToString() + "^";
             }
             // Format "key|v1|v2" joined by '^'; Trim removes only the trailing separator. Values
             // containing '|' or '^' cannot be split back reliably.
@@ -45,9 +45,9 @@ namespace NorleRio
         public string SerializeObject()
         {
             List<TripleValues<Tkey, V1, V2>> list = new List<TripleValues<Tkey, V1, V2>>();
-            foreach (Tkey local in base.Keys)
+            foreach (Tkey key in base.Keys)
             {
-                list.Add(new TripleValues<Tkey, V1, V2>(local, base[local].Value1, base[local].Value2));
+                list.Add(new TripleValues<Tkey, V1, V2>(key, base[key].Value1, base[key].Value2));
             }
             return this.SerializeObject(list, typeof(List<TripleValues<Tkey, V1, V2>>));
         }
@@ -56,8 +56,8 @@ namespace NorleRio
         {
             DualList<Tkey, V1, V2> list = new DualList<Tkey, V1, V2>();
             // Invalid XML throws the serializer's error.
-            List<TripleValues<Tkey, V1, V2>> list2 = (List<TripleValues<Tkey, V1, V2>>)this.DeserializeObject(xmlString, typeof(List<TripleValues<Tkey, V1, V2>>));
-            foreach (TripleValues<Tkey, V1, V2> values in list2)
+            List<TripleValues<Tkey, V1, V2>> entries = (List<TripleValues<Tkey, V1, V2>>)this.DeserializeObject(xmlString, typeof(List<TripleValues<Tkey, V1, V2>>));
+            foreach (TripleValues<Tkey, V1, V2> values in entries)
             {
                 // Duplicate keys in the XML keep the first entry only.
                 if (!list.ContainsKey(values.Value1))
@@ -70,28 +70,24 @@ namespace NorleRio
 
         private object DeserializeObject(string xmlString, Type objType)
         {
-            object obj2 = null;
-            System.IO.StringReader reader = new System.IO.StringReader(xmlString);
+            object obj = null;
+            StringReader reader = new StringReader(xmlString);
             try
             {
                 XmlSerializer serializer = new XmlSerializer(objType);
-                obj2 = serializer.Deserialize(reader);
-            }
-            catch
-            {
-                throw;
+                obj = serializer.Deserialize(reader);
             }
             finally
             {
                 reader.Close();
             }
-            return obj2;
+            return obj;
         }
 
         private string SerializeObject(object obj, Type objType)
         {
             string str = string.Empty;
-            System.IO.StringWriter writer = new System.IO.StringWriter();
+            StringWriter writer = new StringWriter();
             try
             {
                 XmlSerializer serializer = new XmlSerializer(objType);
@@ -99,13 +95,9 @@ namespace NorleRio
                 // An empty prefix-to-namespace pair stops the serializer writing the default xsi
                 // and xsd declarations.
                 namespaces.Add("", "");
-                serializer.Serialize((System.IO.TextWriter)writer, obj, namespaces);
+                serializer.Serialize(writer, obj, namespaces);
                 // Any serializer error is thrown, so no empty text stands in for the data.
                 str = writer.ToString();
-            }
-            catch
-            {
-                throw;
             }
             finally
             {
@@ -123,14 +115,14 @@ namespace NorleRio
     {
         public int Compare(DualValues<double, double> x, DualValues<double, double> y)
         {
-            double num = x.Value1;
-            double num2 = y.Value1;
-            if (num == num2)
+            double a = x.Value1;
+            double b = y.Value1;
+            if (a == b)
             {
-                num = x.Value2;
-                num2 = y.Value2;
+                a = x.Value2;
+                b = y.Value2;
             }
-            return num.CompareTo(num2);
+            return a.CompareTo(b);
         }
     }
 
@@ -251,17 +243,17 @@ namespace NorleRio
                 return false;
             }
             EqualityComparer<TValue> comparer = EqualityComparer<TValue>.Default;
-            foreach (TKey local in Keys)
+            foreach (TKey key in Keys)
             {
-                TValue local2;
-                TValue local3;
-                if (second.TryGetValue(local, out local3))
+                TValue firstValue;
+                TValue secondValue;
+                if (second.TryGetValue(key, out secondValue))
                 {
-                    if (!first.TryGetValue(local, out local2))
+                    if (!first.TryGetValue(key, out firstValue))
                     {
                         return false;
                     }
-                    if (!comparer.Equals(local3, local2))
+                    if (!comparer.Equals(secondValue, firstValue))
                     {
                         return false;
                     }
@@ -283,15 +275,15 @@ namespace NorleRio
 
         public static bool Exists(string Filename, bool showMsg)
         {
-            bool flag = false;
+            bool exists = false;
             try
             {
-                flag = File.Exists(Filename);
+                exists = File.Exists(Filename);
             }
             catch
             {
             }
-            return flag;
+            return exists;
         }
 
         public static void Delete(string Filename)
@@ -324,16 +316,13 @@ namespace NorleRio
         {
             if (mkUnique)
             {
-                int num = 1;
+                int suffix = 1;
                 string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(tFilename);
                 // Each attempt builds from the original base name, so "a.txt" is tried as
                 // "a_1.txt", "a_2.txt" and so on.
                 while (Exists(tFilename))
                 {
-                    string[] textArray1 = new string[] { Path.GetDirectoryName(tFilename), @"\", fileNameWithoutExtension, "_", null, null };
-                    textArray1[4] = num++.ToString();
-                    textArray1[5] = Path.GetExtension(tFilename);
-                    tFilename = string.Concat(textArray1);
+                    tFilename = string.Concat(Path.GetDirectoryName(tFilename), @"\", fileNameWithoutExtension, "_", suffix++.ToString(), Path.GetExtension(tFilename));
                 }
             }
             try
