@@ -55,7 +55,7 @@ namespace VelvaTor
             // The elapsed time shows only minutes, seconds and milliseconds, so whole hours are
             // dropped from gaps longer than an hour.
             TimeSpan span = DateTime.UtcNow.Subtract(state.lastDate);
-            messLog.Flush(string.Format("{1} - #{2} {3}:{4}.{5} HC {6} Error, {0}", new object[] { err, state.IPAddress, state.Index, span.Minutes, span.Seconds, span.Milliseconds, state.DevId }));
+            messLog.Flush(string.Format("{1} - #{2} {3}:{4}.{5} HC {6} Error, {0}", err, state.IPAddress, state.Index, span.Minutes, span.Seconds, span.Milliseconds, state.DevId));
         }
 
         /// <summary>
@@ -71,14 +71,14 @@ namespace VelvaTor
             else
             {
                 TimeSpan span = DateTime.UtcNow.Subtract(state.lastDate);
-                messLog.Flush(string.Format("{1} - #{2} {3}:{4}.{5} HC {6} Exception in {0}: {7}", new object[] { err, state.IPAddress, state.Index, span.Minutes, span.Seconds, span.Milliseconds, state.DevId, ex.Message }));
+                messLog.Flush(string.Format("{1} - #{2} {3}:{4}.{5} HC {6} Exception in {0}: {7}", err, state.IPAddress, state.Index, span.Minutes, span.Seconds, span.Milliseconds, state.DevId, ex.Message));
             }
         }
 
         public static void AddMess(TCPPacketBuffer state, string m)
         {
             TimeSpan span = DateTime.UtcNow.Subtract(state.lastDate);
-            messLog.Flush(string.Format("{1} - #{2} {3}:{4}.{5} HC {6} {0}", new object[] { m, state.IPAddress, state.Index, span.Minutes, span.Seconds, span.Milliseconds, state.DevId }));
+            messLog.Flush(string.Format("{1} - #{2} {3}:{4}.{5} HC {6} {0}", m, state.IPAddress, state.Index, span.Minutes, span.Seconds, span.Milliseconds, state.DevId));
         }
 
         /// <summary>
@@ -87,28 +87,28 @@ namespace VelvaTor
         /// </summary>
         public static double atod(string s)
         {
-            double num = 0.0;
+            double retVal = 0.0;
             try
             {
-                num = Convert.ToDouble(s);
+                retVal = Convert.ToDouble(s);
             }
             catch
             {
             }
-            return num;
+            return retVal;
         }
 
         public static int atoi(string s)
         {
-            int num = 0;
+            int retVal = 0;
             try
             {
-                num = Convert.ToInt32(s);
+                retVal = Convert.ToInt32(s);
             }
             catch
             {
             }
-            return num;
+            return retVal;
         }
 
         /// <summary>
