@@ -2699,85 +2699,85 @@ class Process
 			CopySpreader.SpreaderDirectionOn = mHandler.SpreaderDirectionOn;
 
 			switch (msgId) {
-			case (Char)'G':
+			case Global.GPS_CMD:
 				SaveGPSData(b, p);
 				break;
-			case (Char)'h':
+			case Global.HECTO_CMD:
 				SaveHectoData(b, p);
 				break;
-			case (Char)'E':
+			case Global.EPOKE_CMD:
 				SaveEpokeData(b, p, len - 2);
 				break;
-			case (Char)'F':
+			case Global.FALK_CMD:
 				SaveFalkData(b, p, len + p - 2);
 				break;
-			case (Char)'X':
+			case Global.COMPU_CMD:
 				SaveCompuData(b, p);
 				break;
-			case (Char)'J':
+			case Global.DORVETIX_CMD:
 				SaveDorvetixData(b, p);
 				break;
-			case (Char)'D':
+			case Global.ACE_CMD:
 				SaveACEData(b, p);
 				break;
-			case (Char)'f':
+			case Global.FORCE_DATA:
 				SaveForceData(b, p, len + p - 2);
 				break;
-			case (Char)'c':
+			case Global.CIRUS_CMD:
 				SaveCirusData(b, p);
 				break;
-			case (Char)'W':
+			case Global.COMPU230_CMD:
 				SaveCompu230Data(b, p);
 				break;
-			case (Char)'M':
+			case Global.PARKER_CMD:
 				SaveParkerData(b, p);
 				break;
-			case (Char)'U':
+			case Global.OBRAZO_SPREAD_CMD:
 				SaveOBRAZOSpreadData(b, p);
 				break;
-			case (Char)'V':
+			case Global.VPM_DATA:
 				SaveVPMData(b, p);
 				break;
-			case (Char)'i':
+			case Global.IMG_CMD:
 				SaveImageData(b, p);
 				break;
-			case (Char)'Q':
+			case Global.RWIS_CMD:
 				SaveRWISData(b, p);
 				break;
-			case (Char)'v':
+			case Global.VPM_UPDATE:
 				SaveVPMUpdate(b, p);
 				break;
-			case (Char)'Y':
+			case Global.SCHMIDT_CMD:
 				SaveSchmidtData(b, p, len + p - 2);
 				break;
-			case (Char)'P':
+			case Global.PARAM_CMD:
 				GetParams(b, p - 1, len - 1);
 				break;
-			case (Char)'R':
+			case Global.RFID_CMD:
 				SaveRFIDData(b, p);
 				break;
-			case (Char)'B':
+			case Global.ECM_DATA:
 				SaveECMData(b, p);
 				break;
-			case (Char)'T':
+			case Global.DTC_CMD:
 				SaveDTCData(b, p);
 				break;
-			case (Char)'K':
+			case Global.SCALE_CMD:
 				SaveScaleData(b, p);
 				break;
-			case (Char)'I':
+			case Global.CHECKLIST_DATA:
 				SaveCheckListData(b, p);
 				break;
-			case (Char)'N':
+			case Global.ERRLOG_CMD:
 				SaveErrorLogData(b, p);
 				break;
-			case (Char)'O':
+			case Global.DRIVER_LOGIN_CMD:
 				SaveDriverLogin(b, p);
 				break;
-			case (Char)'o':
+			case Global.DRIVER_LOGOUT_CMD:
 				SaveDriverLogout(b, p);
 				break;
-			case (Char)'L':
+			case Global.LOGIN_CMD:
 				Login(b, p);
 				break;
 			default:
@@ -2812,85 +2812,85 @@ class Process
 			b.lastDate = DateTime.UtcNow;
 			char cmd = (char)b.Data[0];
 			switch (cmd) {
-			case 'C':
+			case Global.MULTI_CMD:
 				MultiMessage(b);
 				break;
-			case 'L':
+			case Global.LOGIN_CMD:
 				Login(b, 5);
 				break;
-			case 'G':
+			case Global.GPS_CMD:
 				SaveGPSData(b, 5);
 				break;
-			case 'h':
+			case Global.HECTO_CMD:
 				SaveHectoData(b, 5);
 				break;
-			case 'E':
+			case Global.EPOKE_CMD:
 				SaveEpokeData(b, 5, b.DataLength - 5);
 				break;
-			case 'F':
+			case Global.FALK_CMD:
 				SaveFalkData(b, 5, b.DataLength);
 				break;
-			case 'X':
+			case Global.COMPU_CMD:
 				SaveCompuData(b, 5);
 				break;
-			case 'J':
+			case Global.DORVETIX_CMD:
 				SaveDorvetixData(b, 5);
 				break;
-			case 'D':
+			case Global.ACE_CMD:
 				SaveACEData(b, 5);
 				break;
-			case 'f':
+			case Global.FORCE_DATA:
 				SaveForceData(b, 5, b.DataLength);
 				break;
-			case 'c':
+			case Global.CIRUS_CMD:
 				SaveCirusData(b, 5);
 				break;
-			case 'W':
+			case Global.COMPU230_CMD:
 				SaveCompu230Data(b, 5);
 				break;
-			case 'M':
+			case Global.PARKER_CMD:
 				SaveParkerData(b, 5);
 				break;
-			case 'U':
+			case Global.OBRAZO_SPREAD_CMD:
 				SaveOBRAZOSpreadData(b, 5);
 				break;
-			case 'V':
+			case Global.VPM_DATA:
 				SaveVPMData(b, 5);
 				break;
-			case 'i':
+			case Global.IMG_CMD:
 				SaveImageData(b, 5);
 				break;
-			case 'Q':
+			case Global.RWIS_CMD:
 				SaveRWISData(b, 5);
 				break;
-			case 'v':
+			case Global.VPM_UPDATE:
 				SaveVPMUpdate(b, 5);
 				break;
-			case 'P':
+			case Global.PARAM_CMD:
 				GetParams(b, 6, b.DataLength - 6);
 				break;
-			case 'R':
+			case Global.RFID_CMD:
 				SaveRFIDData(b, 5);
 				break;
-			case 'B':
+			case Global.ECM_DATA:
 				SaveECMData(b, 5);
 				break;
-			case 'T':
+			case Global.DTC_CMD:
 				SaveDTCData(b, 5);
 				break;
-			case 'K':
+			case Global.SCALE_CMD:
 				SaveScaleData(b, 5);
 				break;
-			case 'I':
+			case Global.CHECKLIST_DATA:
 				SaveCheckListData(b, 5);
 				break;
-			case 'N':
+			case Global.ERRLOG_CMD:
 				SaveErrorLogData(b, 5);
 				break;
-			case 'O':
+			case Global.DRIVER_LOGIN_CMD:
 				SaveDriverLogin(b, 5);
 				break;
-			case 'o':
+			case Global.DRIVER_LOGOUT_CMD:
 				SaveDriverLogout(b, 5);
 				break;
 			default:
