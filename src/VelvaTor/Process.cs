@@ -474,7 +474,7 @@ class Process
 			int outputs = Global.atoi(items[5]);
 			helper.Add("obrazo_wing", (outputs & 1) != 0);
 			helper.Add("obrazo_tow", (outputs & 2) != 0);
-			if (b.Vers > (byte)2) {
+			if (b.Vers > 2) {
 				int degrees = outputs >> 4;
 				helper.Add("degrees", degrees);
 			}
@@ -520,7 +520,7 @@ class Process
 			helper.Add("width_dry", items[j++], false);
 			helper.Add("width_liq", items[j++], false);
 			helper.Add("material_dry", items[j++], false);
-			if (items.Length == 37 && b.Vers == (byte)1) {
+			if (items.Length == 37 && b.Vers == 1) {
 				helper.Add("material_liq", 0);
 				helper.Add("temp_air", items[j++], false);
 				double epokeLat = rad2deg(Global.atod(items[j++]));
@@ -722,10 +722,10 @@ class Process
 		SqlHelper helper = new SqlHelper(SqlHelper.dbType.SqlServer);
 		SqlHelper dHelper = new SqlHelper(SqlHelper.dbType.SqlServer);
 		SqlStmt hStmt = CheckHandheld(b);
-		bool isTow;
+		bool obdii_diesel;
 		int towHc;
 		string unitNumTow;
-		string unitNum = GetUnitNum(stmt, b, out isTow, out towHc, out unitNumTow);
+		string unitNum = GetUnitNum(stmt, b, out obdii_diesel, out towHc, out unitNumTow);
 		DateTime pdate = TryToEncode(b.Data, ref p);
 		helper.Add("rdate", pdate);
 		Double lat = GetInt32(b.Data, ref p) / 10000000.0;
@@ -753,7 +753,7 @@ class Process
 		byte outputs = b.Data[p++];
 		helper.Add("gran_on", (outputs & 0x01) != 0);
 		helper.Add("liquid_on", (outputs & 0x02) != 0);
-		if (b.Vers > (byte)1) {
+		if (b.Vers > 1) {
 			helper.Add("vers", (int)b.Vers);
 			helper.Add("gran_sw_on", (outputs & 0x04) != 0);
 			helper.Add("liquid_sw_on", (outputs & 0x08) != 0);
@@ -1130,7 +1130,7 @@ class Process
 		helper.Add("temp_air", TempConvert(b.Data[p++]));
 		helper.Add("temp_road", TempConvert(b.Data[p++]));
 		string txt = Encoding.ASCII.GetString(b.Data, p, len - p);
-		string[] items = txt.Split(new char[] { (char)0x3b });
+		string[] items = txt.Split(';');
 		helper.Add("spread_id", MaxLength(items[1], 20));
 		helper.Add("mode", Global.atoi(items[5]));
 		helper.Add("sym_set", MaxLength(items[8], 1));
@@ -1187,7 +1187,7 @@ class Process
 		UpdateIOStatus(b, "obrazo_plow", ((status & 0x01) != 0), "obrazo_wing", ((status & 0x02) != 0), "obrazo_tow", ((status & 0x04) != 0));
 		helper.Add("temp_air", TempConvert(b.Data[p++]));
 		helper.Add("temp_road", TempConvert(b.Data[p++]));
-		if (b.Vers > (byte)1) {
+		if (b.Vers > 1) {
 			helper.Add("distance", GetWord(b.Data, ref p) / 10.0);
 		} else {
 			helper.Add("distance", hStmt.dfetch("odometer"));
@@ -1201,7 +1201,7 @@ class Process
 		helper.Add("err_code", b.Data[p++]);
 		helper.Add("mode", b.Data[p++]);
 		p++;
-		if (b.Vers > (byte)1) {
+		if (b.Vers > 1) {
 			helper.Add("qty_1", GetInt32(b.Data, ref p));
 			helper.Add("qty_2", GetInt32(b.Data, ref p));
 			helper.Add("qty_3", GetInt32(b.Data, ref p));
@@ -1277,7 +1277,7 @@ class Process
 		helper.Add("longitude", GetFloat(b.Data, ref p));
 		helper.Add("degrees", b.Data[p++] * 3);
 		helper.Add("speed", (int)b.Data[p++]);
-		_ = b.Data[p++];
+		p++;
 		helper.Add("spread_flag", (int)b.Data[p++]);
 		helper.Add("distance", GetFloat(b.Data, ref p));
 		helper.Add("last_dist", GetWord(b.Data, ref p));
@@ -1470,8 +1470,8 @@ class Process
 		SqlHelper helper = new SqlHelper(SqlHelper.dbType.SqlServer);
 		SqlStmt hStmt = CheckHandheld(b);
 		int hc = GetUInt16(b.Data, ref p);
-		bool towFlag;
-		GetUnitNum(stmt, b, out towFlag);
+		bool obdii_diesel;
+		GetUnitNum(stmt, b, out obdii_diesel);
 		helper.Add("hand_code", hc);
 		helper.Add("evt_type", (int)b.Data[p++]);
 		DateTime pdate = TryToEncode(b.Data, ref p);
@@ -1664,7 +1664,7 @@ class Process
 		bool patchIncluded = false;
 
 		int times;
-		if (b.Vers > (byte)2) {
+		if (b.Vers > 2) {
 			int nib = b.Data[p++];
 			spdAddsTemp = ((nib & 0x80) != 0);
 			idleIncluded = ((nib & 0x40) != 0);
@@ -1709,7 +1709,7 @@ class Process
 			helper.Add("speed", speed);
 			int bits = GetShort(b.Data, ref p);
 			degrees = bits;
-			if (b.Vers > (byte)1) {
+			if (b.Vers > 1) {
 				helper.Add("plow", (bits & 0x0400) != 0);
 				helper.Add("wing", (bits & 0x0800) != 0);
 				helper.Add("tow", (bits & 0x1000) != 0);
@@ -1752,7 +1752,7 @@ class Process
 				gpsOdom = (short)dist;
 			}
 			int cellIdleTime = 0;
-			if (b.Vers > (byte)4) {
+			if (b.Vers > 4) {
 				UInt16 tmp = GetUInt16(b.Data, ref p);
 				cellInfo = true;
 				cellStrength = (tmp & 127);
@@ -1762,13 +1762,13 @@ class Process
 				helper.Add("cell_strength", cellStrength);
 				helper.Add("cell_service", cellService);
 				helper.Add("cell_roam", cellRoam);
-				if (b.Vers > (byte)6) {
+				if (b.Vers > 6) {
 					cellIdleTime = b.Data[p++];
 					helper.Add("idle_time", cellIdleTime);
 				}
-                if (b.Vers > (byte)7) {
-                    helper.Add("pdop", (Double)((double)b.Data[p++] / 5.0));
-                    helper.Add("hdop", (Double)((double)b.Data[p++] / 5.0));
+                if (b.Vers > 7) {
+                    helper.Add("pdop", b.Data[p++] / 5.0);
+                    helper.Add("hdop", b.Data[p++] / 5.0);
                 }
 			}
 			double outsideTemp = 0;
@@ -1845,7 +1845,6 @@ class Process
 						}
 					}
 					if (dConn != null && hStmt.tfetch("dup_flag")) {
-						table = "MessageIn";
 						string whereStr = "";
 						helper.Change("unit_num", GetUnitNum(cStmt, b));
 						string cmdStr = helper.BuildCmd(table, true, whereStr);
@@ -1853,8 +1852,6 @@ class Process
 					}
 					if (oStmt != null) {
 						if (!oStmt.DoSQLFormat("SELECT id FROM messagein WHERE rdate={0} and hand_code={1}", SqlHelper.timeStamp(pdate), b.DevId)) {
-							table = "MessageIn";
-							string whereStr = "";
 							// lookup unit_num
 							string oUnitNum = string.Empty;
 							if (oStmt.DoSQLFormat("SELECT unit_num FROM vehicles WHERE hand_code = {0}", b.DevId))
@@ -2047,7 +2044,6 @@ class Process
 		if (lat == 0.0) {
 			lat = hStmt.dfetch("last_lat");
 			lon = hStmt.dfetch("last_long");
-			Double sSpeed = hStmt.dfetch("speed");
 			degrees = hStmt.ifetch("degrees");
 		}
 		byte numCodes = b.Data[p++];
@@ -2362,7 +2358,7 @@ class Process
 			helper.Add("minspd", (b.Data[p++] * 0.804672));
 			helper.Add("maxspd", (b.Data[p++] * 0.804672));
 		}
-		svalue = (byte)b.Data[p++];
+		svalue = b.Data[p++];
 		if (svalue == 255) {
 			helper.Add("cool_valid", false);
 			p += 2;
@@ -2449,7 +2445,7 @@ class Process
 		UInt16 mafMin = 0;
 		UInt16 mafMax = 0;
 		UInt16 mafFuelRate = 0;
-		if (b.Vers > (byte)1) {
+		if (b.Vers > 1) {
 			mafRate = GetUInt16(b.Data, ref p);
 			mafFuelRate = GetUInt16(b.Data, ref p);
 			mafMin = GetUInt16(b.Data, ref p);
@@ -2471,7 +2467,7 @@ class Process
 		}
 		helper.Add("gps_odom", vStmt.dfetch("gps_odom"));
 		double avgLoad = 100;
-		if (b.Vers > (byte)2) {
+		if (b.Vers > 2) {
 			UInt16 loadVal = b.Data[p++];
 			if (loadVal == 255) { // invalid
 				helper.Add("load_valid", false);
@@ -2484,7 +2480,7 @@ class Process
 				helper.Add("maxload", b.Data[p++]);
 			}
 		}
-		if (b.Vers > (byte)3) {
+		if (b.Vers > 3) {
 			double gpsDist;
 			gpsDist = ((double)GetUInt16(b.Data, ref p) / 1000);
 			helper.Add("gps_dist", gpsDist);
@@ -2496,12 +2492,12 @@ class Process
 				vStmt.dfetch("gps_odom"), b.DevId);
 		}
 		byte dataFlag = 0;
-		if (b.Vers > (byte)4) {
+		if (b.Vers > 4) {
 			dataFlag = b.Data[p++];	
 			helper.Add("data_flag", dataFlag);
 		}
 		Double tmpOdom = 0;
-		if(b.Vers > (byte)5) {
+		if(b.Vers > 5) {
 			UInt32 hrOdom = GetUInt32(b.Data, ref p);
 			if(hrOdom != 0xffffffff) {
 				if(odomSelect == 2) {
@@ -2510,7 +2506,7 @@ class Process
 				helper.Add("hr_odom", ConvertOdom(hrOdom, odomFact));
 			}
 		}
-		if(b.Vers > (byte)6) {
+		if(b.Vers > 6) {
 			UInt32 odom3 = GetUInt32(b.Data, ref p);
 			if(odom3 != 0xffffffff) {
 				if(odomSelect == 3) {
@@ -2526,7 +2522,7 @@ class Process
 				helper.Add("odom4", ConvertOdom(odom4, odomFact));
 			}
 		}
-		if(b.Vers > (byte)7) {
+		if(b.Vers > 7) {
 			UInt16 statBits = GetUInt16(b.Data, ref p);
 			helper.Add("status_bits", statBits);
 			Double idleSecs = GetUInt16(b.Data, ref p) / 10.0;
@@ -2554,13 +2550,13 @@ class Process
 					Double avgFRate;
 					Double minFRate;
 					Double maxFRate;
-					avgFRate = (double)mafRate / 1083.36;
-					minFRate = (double)mafMin / 1083.36;
-					maxFRate = (double)mafMax / 1083.36;
+					avgFRate = mafRate / 1083.36;
+					minFRate = mafMin / 1083.36;
+					maxFRate = mafMax / 1083.36;
 					if (obdiidiesel) {
-						avgFRate = ((double)avgLoad * avgFRate) / 100;
-						minFRate = ((double)avgLoad * minFRate) / 100;
-						maxFRate = ((double)avgLoad * maxFRate) / 100;
+						avgFRate = (avgLoad * avgFRate) / 100;
+						minFRate = (avgLoad * minFRate) / 100;
+						maxFRate = (avgLoad * maxFRate) / 100;
 					}
 					helper.Add("avgfrate", avgFRate);
 					helper.Add("minfrate", minFRate);
