@@ -607,26 +607,24 @@ namespace NorleRio
             dj.errors = 0;
 
             // Each bit set here marks a counter group that went backwards or jumped by 5.0 or more
-            // since dorvetixData[0]: 0x01 gran_dist, 0x02 liquid_dist, 0x04 gran_amt, 0x08
-            // liquid_amt, 0x20 gran_blast, 0x10 trip_dist. The bits match the private constants
-            // above; liquid_blast has no bit of its own.
+            // since dorvetixData[0]; liquid_blast has no bit of its own.
             if (CheckValues(dj.gran_dist, dorvetixData[0].gran_dist, 5.0))
-                dj.errors |= 0x01;
+                dj.errors |= GRAN_DIST_ERR;
 
             if (CheckValues(dj.liquid_dist, dorvetixData[0].liquid_dist, 5.0))
-                dj.errors |= 0x02;
+                dj.errors |= LIQUID_DIST_ERR;
 
             if (CheckValues(dj.gran_amt, dorvetixData[0].gran_amt, 5.0))
-                dj.errors |= 0x04;
+                dj.errors |= GRAN_AMT_ERR;
 
             if (CheckValues(dj.liquid_amt, dorvetixData[0].liquid_amt, 5.0))
-                dj.errors |= 0x08;
+                dj.errors |= LIQUID_AMT_ERR;
 
             if (CheckValues(dj.gran_blast, dorvetixData[0].gran_blast, 5.0))
-                dj.errors |= 0x20;
+                dj.errors |= BLAST_AMT_ERR;
 
             if (CheckValue(dj.trip_dist, dorvetixData[0].trip_dist, 5.0))
-                dj.errors |= 0x10;
+                dj.errors |= TRIP_DIST_ERR;
             if (dj.errors != 0)
                 return true;
             return false;
@@ -654,17 +652,17 @@ namespace NorleRio
                 // written before the current record.
                 if (dorvetixData[0].errors != 0)
                 {
-                    if (IsErrorBitSet(0x01))
+                    if (IsErrorBitSet(GRAN_DIST_ERR))
                         DataValidator(dj.gran_dist, ref dorvetixData[0].gran_dist, ref dorvetixData[1].gran_dist, 5.0);
-                    if (IsErrorBitSet(0x02))
+                    if (IsErrorBitSet(LIQUID_DIST_ERR))
                         DataValidator(dj.liquid_dist, ref dorvetixData[0].liquid_dist, ref dorvetixData[1].liquid_dist, 5.0);
-                    if (IsErrorBitSet(0x04))
+                    if (IsErrorBitSet(GRAN_AMT_ERR))
                         DataValidator(dj.gran_amt, ref dorvetixData[0].gran_amt, ref dorvetixData[1].gran_amt, 5.0);
-                    if (IsErrorBitSet(0x08))
+                    if (IsErrorBitSet(LIQUID_AMT_ERR))
                         DataValidator(dj.liquid_amt, ref dorvetixData[0].liquid_amt, ref dorvetixData[1].liquid_amt, 5.0);
-                    if (IsErrorBitSet(0x20))
+                    if (IsErrorBitSet(BLAST_AMT_ERR))
                         DataValidator(dj.gran_blast, ref dorvetixData[0].gran_blast, ref dorvetixData[1].gran_blast, 5.0);
-                    if (IsErrorBitSet(0x10))
+                    if (IsErrorBitSet(TRIP_DIST_ERR))
                         DataValidator(dj.trip_dist, ref dorvetixData[0].trip_dist, ref dorvetixData[1].trip_dist, 5.0);
 
                     // Clearing the bits keeps the same repair from being applied again on the next
