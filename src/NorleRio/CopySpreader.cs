@@ -844,19 +844,19 @@ namespace NorleRio
 					UpdateSpreaderGPSData( stmt, sqld, handcode );
 
 				whereClause = String.Format( "WHERE hand_code = {0} and rdate = {{ts '{1}'}}",handcode,d.ToString("yyyy-MM-dd HH:mm:ss"));
-				string blc = sqld.BuildInsert("INSERT INTO spreader_activity");
+				string insertCmd = sqld.BuildInsert("INSERT INTO spreader_activity");
 
 				// The insert is tried first. When it fails, for example on a duplicate (hand_code,
 				// rdate), the existing row is updated instead, and idate is added if the row lacks
 				// it.
-				if ( ! stmt.DoSQL(blc)) 
+				if ( ! stmt.DoSQL(insertCmd)) 
 				{
                     if (sqld.FindIndex("idate") == -1) 
                     {
                         sqld.AddNow("idate");
                     }
-					string bh = sqld.BuildUpdate( "UPDATE spreader_activity with (rowlock)", whereClause );
-					stmt.DoSQL( bh );
+					string updateCmd = sqld.BuildUpdate( "UPDATE spreader_activity with (rowlock)", whereClause );
+					stmt.DoSQL( updateCmd );
 				}
 			}
 		}

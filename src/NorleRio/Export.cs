@@ -33,58 +33,58 @@ namespace NorleRio
 
             // Only the bare name with a .csv extension is returned, so callers must join it with
             // aPath themselves.
-            string tmpFile2 = Path.GetFileNameWithoutExtension(tmpFile) + ".csv";
+            string csvFile = Path.GetFileNameWithoutExtension(tmpFile) + ".csv";
 
             try
             {
                 // aPath already ends in a backslash, so this path has a doubled separator, for
                 // example "C:\out\\tmpA1B2.csv"; Windows treats it as a single one.
-                if (myFile.Exists(aPath + "\\" + tmpFile2))
+                if (myFile.Exists(aPath + "\\" + csvFile))
                 {
-                    myFile.Delete(aPath + "\\" + tmpFile2);
+                    myFile.Delete(aPath + "\\" + csvFile);
                 }
 
                 using (FileStream aStream =
-                        new FileStream(aPath + "\\" + tmpFile2, FileMode.OpenOrCreate))
+                        new FileStream(aPath + "\\" + csvFile, FileMode.OpenOrCreate))
                 {
                     using (StreamWriter sw = new StreamWriter(aStream))
                     {
-                        string data1 = string.Empty;
+                        string line = string.Empty;
 
                         for (int i = 0; i < data.Columns.Count; i++)
                         {
                             if (i > 0)
                             {
-                                data1 += ",";
+                                line += ",";
                             }
 
-                            data1 += Field(data.Columns[i].ColumnName);
+                            line += Field(data.Columns[i].ColumnName);
                         }
 
-                        sw.WriteLine(data1);
+                        sw.WriteLine(line);
 
                         foreach (System.Data.DataRow dr in data.Rows)
                         {
-                            data1 = string.Empty;
+                            line = string.Empty;
                             for (int i = 0; i < data.Columns.Count; i++)
                             {
                                 if (i > 0)
                                 {
-                                    data1 += ",";
+                                    line += ",";
                                 }
                                 // A DBNull value becomes an empty field.
-                                data1 = data1 + Field(dr[i]);
+                                line = line + Field(dr[i]);
                             }
-                            sw.WriteLine(data1);
+                            sw.WriteLine(line);
                         }
                     }
                 }
             }
             catch
             {
-                tmpFile2 = string.Empty;
+                csvFile = string.Empty;
             }
-            return tmpFile2;
+            return csvFile;
         }
 
         private static string Field(object value)
