@@ -1175,14 +1175,14 @@ namespace NorleRio
         private static string _salt = "PLACEHOLDER_SALT";
         public static string Encrypt(string s)
         {
-            string str1 = s;
+            string retVal = s;
             try
             {
                 var key = new System.Security.Cryptography.Rfc2898DeriveBytes(_password, System.Text.Encoding.Unicode.GetBytes(_salt));
                 var rm = new System.Security.Cryptography.RijndaelManaged();
-                var bt1 = key.GetBytes(rm.KeySize >> 3);
-                var bt2 = key.GetBytes(rm.BlockSize >> 3);
-                var encr = rm.CreateEncryptor(bt1, bt2);
+                var keyBytes = key.GetBytes(rm.KeySize >> 3);
+                var ivBytes = key.GetBytes(rm.BlockSize >> 3);
+                var encr = rm.CreateEncryptor(keyBytes, ivBytes);
                 using (var memStream = new System.IO.MemoryStream())
                 {
                     using (var crStream = new System.Security.Cryptography.CryptoStream(memStream, encr, System.Security.Cryptography.CryptoStreamMode.Write))
@@ -1192,31 +1192,31 @@ namespace NorleRio
                             cryptoStreamWriter.Write(s);
                         }
                     }
-                    str1 = Convert.ToBase64String(memStream.ToArray());
+                    retVal = Convert.ToBase64String(memStream.ToArray());
                 }
             }
             catch
             {
             }
-            return str1;
+            return retVal;
         }
         public static string Decrypt(string s)
         {
-            string str1 = s;
+            string retVal = s;
             try
             {
                 System.Security.Cryptography.Rfc2898DeriveBytes key = new System.Security.Cryptography.Rfc2898DeriveBytes(_password, System.Text.Encoding.Unicode.GetBytes(_salt));
                 var rm = new System.Security.Cryptography.RijndaelManaged();
-                var bt1 = key.GetBytes(rm.KeySize >> 3);
-                var bt2 = key.GetBytes(rm.BlockSize >> 3);
-                var encr = rm.CreateDecryptor(bt1, bt2);
+                var keyBytes = key.GetBytes(rm.KeySize >> 3);
+                var ivBytes = key.GetBytes(rm.BlockSize >> 3);
+                var decr = rm.CreateDecryptor(keyBytes, ivBytes);
                 using (var memStream = new System.IO.MemoryStream(Convert.FromBase64String(s)))
                 {
-                    using (var crStream = new System.Security.Cryptography.CryptoStream(memStream, encr, System.Security.Cryptography.CryptoStreamMode.Read))
+                    using (var crStream = new System.Security.Cryptography.CryptoStream(memStream, decr, System.Security.Cryptography.CryptoStreamMode.Read))
                     {
-                        using (var cryptoStreamWriter = new System.IO.StreamReader(crStream, System.Text.Encoding.Unicode))
+                        using (var cryptoStreamReader = new System.IO.StreamReader(crStream, System.Text.Encoding.Unicode))
                         {
-                            str1 = cryptoStreamWriter.ReadToEnd();
+                            retVal = cryptoStreamReader.ReadToEnd();
                         }
                     }
                 }
@@ -1224,7 +1224,7 @@ namespace NorleRio
             catch
             {
             }
-            return str1;
+            return retVal;
         }
     }
 }
