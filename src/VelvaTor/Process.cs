@@ -188,13 +188,13 @@ class Process
 		uint retVal = 0;
 		try {
 			//change first byte for lsb msb.
-			byte foo = buf[p];
+			byte swap = buf[p];
 			buf[p] = buf[p + 3];
-			buf[p + 3] = foo;
+			buf[p + 3] = swap;
 			//change second byte for msb next to lsb.
-			foo = buf[p + 1];
+			swap = buf[p + 1];
 			buf[p + 1] = buf[p + 2];
-			buf[p + 2] = foo;
+			buf[p + 2] = swap;
 
 			retVal = BitConverter.ToUInt32(buf, p);
 		} catch {

@@ -71,7 +71,7 @@ namespace VelvaTor
         {
           
             SqlConn mainConn = new SqlConn("MainConn");
-            bool b = false;
+            bool connected = false;
 
             try
             {
@@ -96,8 +96,8 @@ namespace VelvaTor
                         // Each customer's data lives in its own database, and its connection
                         // string comes from the customer row.
                         cConn.ConnectionData = stmt.fetch("connectionStrings");
-                        b = cConn.dbConnect();
-                        if (b)
+                        connected = cConn.dbConnect();
+                        if (connected)
                         {
                             // The Oracle connection is only configured here, not opened, but
                             // OnStop still closes it.
