@@ -83,7 +83,7 @@ namespace NorleRio
 
         public string fetch(int dc)
         {
-            // TrimEnd with an empty array strips trailing white space, which fixed-width CHAR
+            // TrimEnd with no characters given strips trailing white space, which fixed-width CHAR
             // columns pad with.
             return myConvert.ToString(this.ofetch(dc)).TrimEnd();
         }
